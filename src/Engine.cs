@@ -123,7 +123,7 @@ internal sealed class Engine
         EdgeTaskbar.RestoreAfterCrash();
         License = Licensing.Check(Settings.LicenseKey, Settings.LicenseToken);
         _ = LicenseCheckIns();
-        CustomWidgets.Can = f => Features.All.Any(x => x.Feature == f && x.Need <= License.Tier);
+        CustomWidgets.Can = f => Features.All.Any(x => x.Id == f && x.Tier <= License.Tier);
         EnforceTier();
         LicenseChanged += () => { EnforceTier(); ConfigureDeckFromSettings(); };
 
@@ -467,7 +467,6 @@ internal sealed class Engine
                 using var dlg = new System.Windows.Forms.FolderBrowserDialog
                 {
                     Description = title,
-                    UseDescriptionForTitle = true,
                     ShowNewFolderButton = false,
                 };
                 tcs.SetResult(dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK
@@ -1441,7 +1440,7 @@ internal sealed class Engine
                 case "TWITCH_STATE":
                     // Reading counts as watching.
                     _twitch.Lease();
-                    Result(true, extra: new JsonObject { ["twitch"] = _twitch.Snapshot(refresh: true) });
+                    Result(true, extra: new JsonObject { ["twitch"] = _twitch.Snapshot(full: true) });
                     break;
                 case "TWITCH_WATCH":
                     _twitch.Lease();   // answer only — nothing to refresh

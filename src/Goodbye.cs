@@ -103,7 +103,6 @@ internal static class Goodbye
     /// <summary>The survey form, then the copy's own removal.</summary>
     public static void Run()
     {
-        System.Windows.Forms.Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         System.Windows.Forms.Application.Run(new GoodbyeForm());
@@ -266,7 +265,7 @@ internal sealed class GoodbyeForm : Form
         if (_mark == null) return;
         e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
         // The mark's place and size scale with the monitor's DPI.
-        var k = DeviceDpi / 96f;
+        var k = e.Graphics.DpiX / 96f;
         e.Graphics.DrawImage(_mark, 22 * k, 22 * k, 60 * k, 60 * k);
     }
 

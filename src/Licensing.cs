@@ -211,12 +211,14 @@ static class Licensing
     private static JsonObject? Signed(string body, string sig, out byte[] payload)
     {
         payload = B64(body);
-        using var ecdsa = ECDsa.Create();
         // The constant is a DER SubjectPublicKeyInfo in standard base64, not base64url.
-        ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(PublicKey), out _);
+        var key = Org.BouncyCastle.Security.PublicKeyFactory.CreateKey(Convert.FromBase64String(PublicKey));
         // The signature is raw r||s (64 bytes for P-256), not DER, so signatures in DER form fail
         // here.
-        return ecdsa.VerifyData(payload, B64(sig), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)
+        var ecdsa = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+        ecdsa.Init(false, key);
+        ecdsa.BlockUpdate(payload, 0, payload.Length);
+        return ecdsa.VerifySignature(B64(sig))
             ? JsonNode.Parse(payload) as JsonObject
             : null;
     }

@@ -49,15 +49,15 @@ internal sealed class Pb
                     // length cannot overflow int or read past the end.
                     if (raw > (ulong)(data.Length - i)) return m; // afkortet felt: behold det der er læst
                     int len = (int)raw;
-                    val = data[i..(i + len)]; i += len;
+                    val = data.AsSpan(i, len).ToArray(); i += len;
                     break;
                 }
                 case 1:
                     if (data.Length - i < 8) return m;
-                    val = data[i..(i + 8)]; i += 8; break;
+                    val = data.AsSpan(i, 8).ToArray(); i += 8; break;
                 case 5:
                     if (data.Length - i < 4) return m;
-                    val = data[i..(i + 4)]; i += 4; break;
+                    val = data.AsSpan(i, 4).ToArray(); i += 4; break;
                 // Wire types 3 and 4 (groups) and anything unknown end parsing; fields read so far
                 // are kept.
                 default: return m; // ukendt wire type: stop og behold de felter der allerede er læst

@@ -416,7 +416,7 @@ internal static class PremiumMask
     /// <summary>True when the tier may use a feature: a feature not on the list is open to all,
     /// else an entry for it must sit at or below the tier.</summary>
     static bool Can(Tier tier, string feature) =>
-        !Features.All.Any(f => f.Key == feature) || Features.All.Any(f => f.Key == feature && f.Tier <= tier);
+        !Features.All.Any(f => f.Id == feature) || Features.All.Any(f => f.Id == feature && f.Tier <= tier);
 
     /// <summary>The widget kinds above Free: buttons, folders and video frames.</summary>
     static bool IsPremiumWidget(JsonObject it) =>

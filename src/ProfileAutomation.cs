@@ -51,9 +51,6 @@ internal sealed class ProfileAutomation
         try
         {
             Icon? ico = null;
-            // The 64 px icon is preferred; when it fails or returns null, the associated icon is
-            // used instead.
-            try { ico = Icon.ExtractIcon(path, 0, 64); } catch { }     // 64 px icon first
             ico ??= Icon.ExtractAssociatedIcon(path);
             if (ico != null)
             {
@@ -161,7 +158,7 @@ internal sealed class ProfileAutomation
         // The foreground is sampled even while automation is off, so the last real app is known
         // once it is enabled.
         SampleForeground();
-        if (tier < Tier.On || auto?["enabled"]?.GetValue<bool>() != true)
+        if (tier < Tier.Pro || auto?["enabled"]?.GetValue<bool>() != true)
         {
             // The "?" sentinel matches no target, so the first evaluation after re-enabling always
             // returns a profile.

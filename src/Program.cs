@@ -58,7 +58,6 @@ internal static class Program
         }
 
         Log.Write($"EdgeOS {Engine.Version} starting" + (args.Length > 0 ? " (" + string.Join(" ", args) + ")" : ""));
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);

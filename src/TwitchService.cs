@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Timer = System.Threading.Timer;
 
 namespace EdgeOS.App;
 
@@ -1315,7 +1316,7 @@ internal sealed class TwitchService
                     if (gid.Length == 0) return (false, "That category was not found.", null);
                     patch["game_id"] = gid;
                 }
-                var (s, b2) = await Helix(HttpMethod.Patch,
+                var (s, b2) = await Helix(new HttpMethod("PATCH"),
                     $"channels?broadcaster_id={id}", patch);
                 if (s is >= 200 and < 300)
                 {
@@ -1365,7 +1366,7 @@ internal sealed class TwitchService
     // omitted keys unchanged.
     async Task<(bool, string, JsonObject?)> PatchChat(string id, JsonObject patch)
     {
-        var (s, b) = await Helix(HttpMethod.Patch,
+        var (s, b) = await Helix(new HttpMethod("PATCH"),
             $"chat/settings?broadcaster_id={id}&moderator_id={id}", patch);
         if (s is >= 200 and < 300 && b?["data"]?[0] is JsonObject cs)
         {

@@ -237,7 +237,7 @@ internal static class WallpaperEngine
         // The result is the file's bytes with the tag spliced in at byte offset "at"; nothing else
         // is re-encoded, so a page in any charset keeps its original bytes. With at = 0 the tag
         // goes first.
-        return [.. data[..at], .. ins, .. data[at..]];
+        return [.. data.Take(at), .. ins, .. data.Skip(at)];
     }
 
     // ---- scene stills -------------------------------------------------------

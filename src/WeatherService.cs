@@ -39,7 +39,7 @@ sealed class WeatherService
     {
         // Turns on gzip, deflate and brotli. One client is shared by both services and carries the
         // identifying User-Agent on every request.
-        var h = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.All });
+        var h = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate });
         h.Timeout = TimeSpan.FromSeconds(20);
         h.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", UserAgent);
         return h;
@@ -444,7 +444,7 @@ sealed class WeatherService
                     // waits on either, and the page is re-read when this host's clock looks again.
                     var pos = await g.GetGeopositionAsync(TimeSpan.FromMinutes(20), TimeSpan.FromSeconds(20));
                     la = pos.Coordinate.Point.Position.Latitude; lo = pos.Coordinate.Point.Position.Longitude;
-                    status = double.IsFinite(la) && double.IsFinite(lo) ? "ok" : "unavailable";
+                    status = !double.IsNaN(la) && !double.IsInfinity(la) && !double.IsNaN(lo) && !double.IsInfinity(lo) ? "ok" : "unavailable";
                 }
             }
         }
@@ -819,7 +819,7 @@ sealed class WeatherService
         }
         // NaN, infinities and values past ±max are refused. For latitude max is 90, for longitude
         // 180.
-        if (d is not double x || !double.IsFinite(x) || Math.Abs(x) > max) return false;
+        if (d is not double x || double.IsNaN(x) || double.IsInfinity(x) || Math.Abs(x) > max) return false;
         v = x;
         return true;
     }

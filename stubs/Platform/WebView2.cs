@@ -1,0 +1,174 @@
+// Stand-in for Microsoft.Web.WebView2 (the Edge WebView2 control), which needs Windows and its
+// browser runtime. A plain control that draws the address it was sent to; navigation sets Source
+// and raises SourceChanged; scripts are kept and removable; nothing is rendered or run.
+using System.Drawing;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+
+namespace Microsoft.Web.WebView2.Core
+{
+    public sealed class CoreWebView2Environment
+    {
+        public string UserDataFolder { get; private set; } = "";
+
+        public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null,
+            string? userDataFolder = null, CoreWebView2EnvironmentOptions? options = null)
+        {
+            if (userDataFolder != null) Directory.CreateDirectory(userDataFolder);
+            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder ?? "" });
+        }
+    }
+
+    public sealed class CoreWebView2EnvironmentOptions
+    {
+        public string? AdditionalBrowserArguments { get; set; }
+    }
+
+    public sealed class CoreWebView2Settings
+    {
+        public bool AreDefaultContextMenusEnabled { get; set; } = true;
+        public bool AreDevToolsEnabled { get; set; } = true;
+        public bool IsStatusBarEnabled { get; set; } = true;
+        public bool IsZoomControlEnabled { get; set; } = true;
+        public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
+    }
+
+    public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs
+    {
+        internal CoreWebView2NavigationStartingEventArgs(string uri) { Uri = uri; }
+        public string Uri { get; }
+        public bool Cancel { get; set; }
+    }
+
+    public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs
+    {
+        internal CoreWebView2NewWindowRequestedEventArgs(string uri) { Uri = uri; }
+        public string Uri { get; }
+        public bool Handled { get; set; }
+    }
+
+    public sealed class CoreWebView2SourceChangedEventArgs : EventArgs
+    {
+        public bool IsNewDocument { get; internal set; }
+    }
+
+    public sealed class CoreWebView2
+    {
+        private readonly Control _view;
+        private readonly Dictionary<string, string> _scripts = new();
+        private readonly List<string> _history = new();
+        private int _at = -1, _nextScript;
+
+        internal CoreWebView2(Control view, CoreWebView2Environment env)
+        {
+            _view = view;
+            Environment = env;
+        }
+
+        public CoreWebView2Environment Environment { get; }
+        public CoreWebView2Settings Settings { get; } = new();
+        public string Source => _at >= 0 ? _history[_at] : "about:blank";
+        public bool IsMuted { get; set; }
+        public bool IsDocumentPlayingAudio => false;
+        public bool IsSuspended { get; private set; }
+        public bool CanGoBack => _at > 0;
+        public bool CanGoForward => _at < _history.Count - 1;
+        /// <summary>The stand-in runs no browser process; this process stands for it.</summary>
+        public uint BrowserProcessId => (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
+        /// <summary>The scripts added and not removed, for whoever looks.</summary>
+        public IReadOnlyCollection<string> Scripts => _scripts.Values;
+
+        public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
+        public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
+        public event EventHandler<CoreWebView2SourceChangedEventArgs>? SourceChanged;
+        public event EventHandler<object>? IsDocumentPlayingAudioChanged;
+
+        public void Navigate(string uri)
+        {
+            var e = new CoreWebView2NavigationStartingEventArgs(uri);
+            NavigationStarting?.Invoke(this, e);
+            if (e.Cancel) return;
+            _history.RemoveRange(_at + 1, _history.Count - _at - 1);
+            _history.Add(uri);
+            _at = _history.Count - 1;
+            Changed(true);
+        }
+
+        public void GoBack() { if (CanGoBack) { _at--; Changed(false); } }
+        public void GoForward() { if (CanGoForward) { _at++; Changed(false); } }
+        public void Reload() => _view.Invalidate();
+
+        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
+        {
+            var id = "script-" + ++_nextScript;
+            _scripts[id] = javaScript;
+            return Task.FromResult(id);
+        }
+
+        public void RemoveScriptToExecuteOnDocumentCreated(string id) => _scripts.Remove(id);
+
+        /// <summary>No page runs here, so every script answers JSON null.</summary>
+        public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("null");
+
+        public Task<bool> TrySuspendAsync() { IsSuspended = true; return Task.FromResult(true); }
+        public void Resume() => IsSuspended = false;
+
+        /// <summary>A page opening a window, as a page would ask for it.</summary>
+        public void RequestNewWindow(string uri) =>
+            NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs(uri));
+
+        private void Changed(bool isNew)
+        {
+            SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs { IsNewDocument = isNew });
+            _view.Invalidate();
+        }
+    }
+}
+
+namespace Microsoft.Web.WebView2.WinForms
+{
+    public class WebView2 : Control
+    {
+        private Color _background = Color.White;
+
+        public WebView2()
+        {
+            SetStyle(ControlStyles.SupportsTransparentBackColor, true);
+        }
+
+        public CoreWebView2 CoreWebView2 { get; private set; } = null!;
+        public double ZoomFactor { get; set; } = 1;
+
+        public Color DefaultBackgroundColor
+        {
+            get => _background;
+            set { _background = value; BackColor = value; Invalidate(); }
+        }
+
+        public Uri? Source
+        {
+            get => CoreWebView2 == null ? null : new Uri(CoreWebView2.Source);
+            set { if (value != null) CoreWebView2?.Navigate(value.ToString()); }
+        }
+
+        public event EventHandler<CoreWebView2SourceChangedEventArgs>? SourceChanged;
+
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+        {
+            if (CoreWebView2 == null)
+            {
+                CoreWebView2 = new CoreWebView2(this, environment ?? new CoreWebView2Environment());
+                CoreWebView2.SourceChanged += (_, e) => SourceChanged?.Invoke(this, e);
+            }
+            return Task.CompletedTask;
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            var text = CoreWebView2?.Source ?? "";
+            using var brush = new SolidBrush(_background.GetBrightness() > 0.5f ? Color.Black : Color.White);
+            e.Graphics.DrawString(text, Font, brush, 8, 8);
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Runtime.CompilerServices;
+
+namespace EdgeOS.Tests;
+
+/// <summary>Before anything reads the data folder, the tests get one of their own, so a run never
+/// touches a real profile.</summary>
+internal static class TestEnv
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "edgeos-tests-" + Guid.NewGuid().ToString("N")[..8]);
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        Environment.SetEnvironmentVariable("EDGEOS_STANDIN_LOG", Path.Combine(Home, "standin.log"));
+    }
+}
