@@ -25,6 +25,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <sys/syscall.h>
 #include <time.h>
 #include <unistd.h>
@@ -59,7 +60,8 @@ static Window wins[MAXW];
 static int nmons, nwins, foreground = -1;
 static unsigned attached_to;
 static pthread_mutex_t gate = PTHREAD_MUTEX_INITIALIZER;
-static pthread_once_t once = PTHREAD_ONCE_INIT;
+static char loaded_from[1024] = "\1";
+static time_t loaded_mtime;
 
 #define MON_HANDLE(i) ((HANDLE)(intptr_t)(0x20001 + (i)))
 #define WIN_HANDLE(i) ((HANDLE)(intptr_t)(0x10010 + 0x10 * (i)))
@@ -102,10 +104,12 @@ static Window *add_window(const char *cls, int pid, RECT rc)
     return w;
 }
 
-static void load(void)
+static void load(const char *path)
 {
-    const char *path = getenv("EDGEOS_WORLD");
-    FILE *f = path && *path ? fopen(path, "r") : NULL;
+    nmons = nwins = 0;
+    foreground = -1;
+    attached_to = 0;
+    FILE *f = *path ? fopen(path, "r") : NULL;
     if (!f)
     {
         add_monitor("DEL40F2", rect(0, 0, 1920, 1080), rect(0, 0, 1920, 1040), 1);
@@ -153,7 +157,23 @@ static void load(void)
     fclose(f);
 }
 
-static void world(void) { pthread_once(&once, load); }
+/* The world is read again whenever EDGEOS_WORLD names another file or the file changes; until
+   then what the program did to it stands. */
+static void world(void)
+{
+    const char *path = getenv("EDGEOS_WORLD");
+    if (!path) path = "";
+    struct stat st;
+    time_t mtime = *path && stat(path, &st) == 0 ? st.st_mtime : 0;
+    pthread_mutex_lock(&gate);
+    if (strcmp(path, loaded_from) != 0 || mtime != loaded_mtime)
+    {
+        snprintf(loaded_from, sizeof loaded_from, "%s", path);
+        loaded_mtime = mtime;
+        load(path);
+    }
+    pthread_mutex_unlock(&gate);
+}
 
 static int window_index(HANDLE h)
 {

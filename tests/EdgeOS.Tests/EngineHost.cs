@@ -1,0 +1,130 @@
+using System.Net.WebSockets;
+using System.Text;
+using EdgeOS.App;
+
+namespace EdgeOS.Tests;
+
+/// <summary>One engine for the tests that need it, started as Program starts it: a Windows Forms
+/// message loop for its windows, then Engine.Start on the fixed port.</summary>
+public sealed class EngineHost : IDisposable
+{
+    internal readonly Engine Engine;
+    internal SynchronizationContext Ui = null!;
+
+    public EngineHost()
+    {
+        Log.Init();
+        Settings.Load();
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            Ui = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(Ui);
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        Engine = new Engine(Ui);
+        Engine.Start();
+    }
+
+    /// <summary>Runs on the UI thread and hands back what it gives.</summary>
+    internal T OnUi<T>(Func<T> f)
+    {
+        var tcs = new TaskCompletionSource<T>();
+        Ui.Post(_ => { try { tcs.SetResult(f()); } catch (Exception e) { tcs.SetException(e); } }, null);
+        return tcs.Task.Result;
+    }
+
+    public void Dispose()
+    {
+        Engine.Stop();
+        Ui.Post(_ => Application.ExitThread(), null);
+    }
+}
+
+[CollectionDefinition("engine")]
+public class EngineCollection : ICollectionFixture<EngineHost> { }
+
+/// <summary>A surface as the web interface is one: a WebSocket to the engine, messages in and out.</summary>
+public sealed class Surface : IDisposable
+{
+    private readonly ClientWebSocket _ws = new();
+    private readonly List<JsonObject> _pending = new();
+    private int _req;
+
+    public static Surface Connect(string surface, string origin = "http://127.0.0.1:57140")
+    {
+        var s = new Surface();
+        s._ws.Options.SetRequestHeader("Origin", origin);
+        s._ws.ConnectAsync(new Uri("ws://127.0.0.1:57140/ws?surface=" + surface), CancellationToken.None).Wait(10000);
+        _ = s.Receive();
+        return s;
+    }
+
+    private async Task Receive()
+    {
+        var buf = new byte[1 << 16];
+        var ms = new MemoryStream();
+        try
+        {
+            while (_ws.State == WebSocketState.Open)
+            {
+                var r = await _ws.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None);
+                if (r.MessageType == WebSocketMessageType.Close) break;
+                ms.Write(buf, 0, r.Count);
+                if (!r.EndOfMessage) continue;
+                var m = (JsonObject)JsonNode.Parse(Encoding.UTF8.GetString(ms.ToArray()))!;
+                ms.SetLength(0);
+                lock (_pending) { _pending.Add(m); Monitor.PulseAll(_pending); }
+            }
+        }
+        catch { }
+    }
+
+    public void Send(JsonObject m) =>
+        _ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(m.ToJsonString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+
+    /// <summary>The first message, from now on or already waiting, that matches.</summary>
+    public JsonObject Next(Func<JsonObject, bool> match, int timeoutMs = 15000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        lock (_pending)
+            while (true)
+            {
+                var i = _pending.FindIndex(m => match(m));
+                if (i >= 0) { var m = _pending[i]; _pending.RemoveRange(0, i + 1); return m; }
+                var left = until - DateTime.UtcNow;
+                if (left <= TimeSpan.Zero) throw new TimeoutException("No such message came.");
+                Monitor.Wait(_pending, left);
+            }
+    }
+
+    public JsonObject Next(string type, int timeoutMs = 15000) => Next(m => (string?)m["type"] == type, timeoutMs);
+
+    /// <summary>Sends a message with a request id and answers its RESULT.</summary>
+    public JsonObject Request(string type, JsonObject? body = null, int timeoutMs = 15000)
+    {
+        var req = "t" + Interlocked.Increment(ref _req);
+        var m = body ?? new JsonObject();
+        m["type"] = type;
+        m["req"] = req;
+        Send(m);
+        return Next(x => (string?)x["type"] == "RESULT" && (string?)x["req"] == req, timeoutMs);
+    }
+
+    public JsonObject Command(string cmd, JsonObject? body = null)
+    {
+        var m = body ?? new JsonObject();
+        m["cmd"] = cmd;
+        return Request("COMMAND", m);
+    }
+
+    public void Dispose()
+    {
+        try { _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(2000); } catch { }
+        _ws.Dispose();
+    }
+}
