@@ -153,14 +153,15 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public event EventHandler<CoreWebView2SourceChangedEventArgs>? SourceChanged;
 
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+        // Like the real control, the core comes later on the UI thread, never within the call.
+        public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
+            await Task.Yield();
             if (CoreWebView2 == null)
             {
                 CoreWebView2 = new CoreWebView2(this, environment ?? new CoreWebView2Environment());
                 CoreWebView2.SourceChanged += (_, e) => SourceChanged?.Invoke(this, e);
             }
-            return Task.CompletedTask;
         }
 
         protected override void OnPaint(PaintEventArgs e)

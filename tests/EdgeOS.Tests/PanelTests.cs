@@ -77,6 +77,24 @@ public class PanelTests
         Assert.DoesNotContain("Shell_TrayWnd SW_HIDE", StandInLog());
     }
 
+    [Fact]
+    public void WebTilesAreHostedOnlyByTheDesktopModeWindow()
+    {
+        World(null);
+        using var app = Surface.Connect("app");
+        using var desk = Surface.Connect("desktop");
+        EdgeWhen(desk, e => (bool)e["desktopWindow"]!);
+        var tile = new JsonObject { ["id"] = "ha", ["url"] = "http://127.0.0.1:57140/app/", ["x"] = 10, ["y"] = 10, ["w"] = 400, ["h"] = 300, ["volume"] = 35 };
+        Assert.Equal("Web tiles only live in Desktop Mode.", (string?)app.Command("web.place", tile.DeepClone().AsObject())["message"]);
+        Assert.True((bool)desk.Command("web.place", tile)["ok"]!);
+        var audio = desk.Next("WEB_AUDIO");
+        Assert.Equal("ha", (string?)audio["id"]);
+        Assert.Equal(35, (int)audio["volume"]!);
+        desk.Command("web.audio", new JsonObject { ["id"] = "ha", ["muted"] = true });
+        Assert.True((bool)desk.Next("WEB_AUDIO")["muted"]!);
+        desk.Command("web.remove", new JsonObject { ["id"] = "ha" });
+    }
+
     internal static void Wait(Func<bool> done, int ms = 10000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(ms);
