@@ -69,7 +69,7 @@ public class PanelTests
         World(null);
         using var app = Surface.Connect("app");
         using var desk = Surface.Connect("desktop");
-        EdgeWhen(desk, e => (bool)e["desktopWindow"]!);
+        EdgeWhen(desk, e => (bool)e["found"]! && (bool)e["desktopWindow"]!);
         app.Request("SET", new JsonObject { ["patch"] = new JsonObject { ["edgeTaskbar"] = "hide" } });
         Wait(() => StandInLog().Contains("ShowWindow 0x10020 Shell_SecondaryTrayWnd SW_HIDE"));
         app.Request("SET", new JsonObject { ["patch"] = new JsonObject { ["edgeTaskbar"] = "show" } });
@@ -83,7 +83,7 @@ public class PanelTests
         World(null);
         using var app = Surface.Connect("app");
         using var desk = Surface.Connect("desktop");
-        EdgeWhen(desk, e => (bool)e["desktopWindow"]!);
+        EdgeWhen(desk, e => (bool)e["found"]! && (bool)e["desktopWindow"]!);
         var tile = new JsonObject { ["id"] = "ha", ["url"] = "http://127.0.0.1:57140/app/", ["x"] = 10, ["y"] = 10, ["w"] = 400, ["h"] = 300, ["volume"] = 35 };
         Assert.Equal("Web tiles only live in Desktop Mode.", (string?)app.Command("web.place", tile.DeepClone().AsObject())["message"]);
         Assert.True((bool)desk.Command("web.place", tile)["ok"]!);
