@@ -16,5 +16,10 @@ internal static class TestEnv
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("EDGEOS_STANDIN_LOG", Path.Combine(Home, "standin.log"));
+        // The Windows programs the code runs by name are the stand-ins in stubs/bin, as stubs/start has them.
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (root != null && !Directory.Exists(Path.Combine(root.FullName, "stubs", "bin"))) root = root.Parent;
+        if (root != null)
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(root.FullName, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 }
