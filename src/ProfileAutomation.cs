@@ -320,7 +320,7 @@ internal sealed class ProfileAutomation
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     private static extern bool QueryFullProcessImageNameW(nint h, uint flags, StringBuilder buf, ref int size);
 
-    private static string PathOf(Process pr)
+    internal static string PathOf(Process pr)
     {
         try { var p = pr.MainModule?.FileName; if (!string.IsNullOrEmpty(p)) return p; }
         catch { }
