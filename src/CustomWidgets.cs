@@ -164,13 +164,13 @@ internal static class CustomWidgets
     }
 
     /// <summary>An id that is also a safe folder name: lower case letters, digits and dashes.</summary>
-    private static string Slug(string s)
+    internal static string Slug(string s, string fallback = "widget")
     {
         var sb = new StringBuilder();
         foreach (var c in s.Trim().ToLowerInvariant())
             sb.Append(c is >= 'a' and <= 'z' or >= '0' and <= '9' ? c : '-');
         var id = string.Join("-", sb.ToString().Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries));
-        return id.Length > 0 ? id : "widget";
+        return id.Length > 0 ? id : fallback;
     }
 
     private static string? Str(JsonNode? n) { try { return n?.GetValue<string>() is { Length: > 0 } s ? s : null; } catch { return null; } }

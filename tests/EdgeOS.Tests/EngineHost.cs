@@ -87,15 +87,16 @@ public sealed class Surface : IDisposable
     public void Send(JsonObject m) =>
         _ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(m.ToJsonString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
-    /// <summary>The first message, from now on or already waiting, that matches.</summary>
-    public JsonObject Next(Func<JsonObject, bool> match, int timeoutMs = 15000)
+    /// <summary>The first message, from now on or already waiting, that matches; those before it
+    /// are dropped unless <paramref name="keepEarlier"/>.</summary>
+    public JsonObject Next(Func<JsonObject, bool> match, int timeoutMs = 15000, bool keepEarlier = false)
     {
         var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         lock (_pending)
             while (true)
             {
                 var i = _pending.FindIndex(m => match(m));
-                if (i >= 0) { var m = _pending[i]; _pending.RemoveRange(0, i + 1); return m; }
+                if (i >= 0) { var m = _pending[i]; _pending.RemoveRange(keepEarlier ? i : 0, keepEarlier ? 1 : i + 1); return m; }
                 var left = until - DateTime.UtcNow;
                 if (left <= TimeSpan.Zero) throw new TimeoutException("No such message came.");
                 Monitor.Wait(_pending, left);
@@ -112,7 +113,8 @@ public sealed class Surface : IDisposable
         m["type"] = type;
         m["req"] = req;
         Send(m);
-        return Next(x => (string?)x["type"] == "RESULT" && (string?)x["req"] == req, timeoutMs);
+        // A broadcast the request caused may come before its RESULT: it stays for the next Next.
+        return Next(x => (string?)x["type"] == "RESULT" && (string?)x["req"] == req, timeoutMs, keepEarlier: true);
     }
 
     public JsonObject Command(string cmd, JsonObject? body = null)

@@ -91,7 +91,7 @@ public class PanelTests
         Assert.Equal("ha", (string?)audio["id"]);
         Assert.Equal(35, (int)audio["volume"]!);
         desk.Command("web.audio", new JsonObject { ["id"] = "ha", ["muted"] = true });
-        Assert.True((bool)desk.Next("WEB_AUDIO")["muted"]!);
+        desk.Next(m => (string?)m["type"] == "WEB_AUDIO" && (bool)m["muted"]!);
         desk.Command("web.remove", new JsonObject { ["id"] = "ha" });
     }
 
