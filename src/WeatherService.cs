@@ -267,7 +267,7 @@ sealed class WeatherService
         try
         {
             string url = string.Format(Inv,
-                "https://api.met.no/weatherapi/locationforecast/2.0/compact?lat={0:0.###}&lon={1:0.###}",
+                ForecastUrl + "?lat={0:0.###}&lon={1:0.###}",
                 e.Lat, e.Lon);
 
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
@@ -526,6 +526,17 @@ sealed class WeatherService
         return "";
     }
 
+    // The environment variables point these at other servers; read again on every call.
+    static string ForecastUrl =>
+        Environment.GetEnvironmentVariable("EDGEOS_WEATHER") is { Length: > 0 } s
+            ? s
+            : "https://api.met.no/weatherapi/locationforecast/2.0/compact";
+
+    static string NominatimUrl =>
+        Environment.GetEnvironmentVariable("EDGEOS_NOMINATIM") is { Length: > 0 } s
+            ? s
+            : "https://nominatim.openstreetmap.org/";
+
     async Task<JsonNode> Nominatim(string pathAndQuery)
     {
         await _osm.WaitAsync();
@@ -537,7 +548,7 @@ sealed class WeatherService
             var wait = _osmLast + TimeSpan.FromMilliseconds(1100) - DateTimeOffset.UtcNow;
             if (wait > TimeSpan.Zero) await Task.Delay(wait);
             using var req = new HttpRequestMessage(HttpMethod.Get,
-                "https://nominatim.openstreetmap.org/" + pathAndQuery);
+                NominatimUrl + pathAndQuery);
             try { req.Headers.AcceptLanguage.ParseAdd(CultureInfo.CurrentUICulture.Name.Length > 0
                 ? CultureInfo.CurrentUICulture.Name : "en"); }
             catch { }

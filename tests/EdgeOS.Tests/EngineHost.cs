@@ -11,8 +11,18 @@ public sealed class EngineHost : IDisposable
     internal readonly Engine Engine;
     internal SynchronizationContext Ui = null!;
 
+    /// <summary>The stand-in servers, as stubs/start runs them, on a port of the tests' own.</summary>
+    internal const string Services = "http://127.0.0.1:57151/";
+    private readonly System.Diagnostics.Process _services;
+
     public EngineHost()
     {
+        _services = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
+            $"\"{Path.Combine(TestEnv.Root, "stubs/Services/bin/Debug/net10.0/Services.dll")}\" 57151") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        _services.StandardOutput.ReadLine();                // it says so once it listens
+        Environment.SetEnvironmentVariable("EDGEOS_MARKETPLACE", Services + "marketplace");
+        Environment.SetEnvironmentVariable("EDGEOS_WEATHER", Services + "weather/compact");
+        Environment.SetEnvironmentVariable("EDGEOS_NOMINATIM", Services + "nominatim/");
         Log.Init();
         Settings.Load();
         var ready = new ManualResetEventSlim();
@@ -40,6 +50,7 @@ public sealed class EngineHost : IDisposable
 
     public void Dispose()
     {
+        try { _services.Kill(); } catch { }
         Engine.Stop();
         Ui.Post(_ => Application.ExitThread(), null);
     }

@@ -6,6 +6,9 @@ namespace EdgeOS.Tests;
 /// touches a real profile.</summary>
 internal static class TestEnv
 {
+    /// <summary>The checkout: stubs/ and the stand-ins are found from here.</summary>
+    public static string Root = "";
+
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "edgeos-tests-" + Guid.NewGuid().ToString("N")[..8]);
 
     [ModuleInitializer]
@@ -19,7 +22,8 @@ internal static class TestEnv
         // The Windows programs the code runs by name are the stand-ins in stubs/bin, as stubs/start has them.
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (root != null && !Directory.Exists(Path.Combine(root.FullName, "stubs", "bin"))) root = root.Parent;
-        if (root != null)
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(root.FullName, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Root = root?.FullName ?? "";
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("EDGEOS_MEDIA", Path.Combine(Root, "stubs", "media", "session.json"));
     }
 }
