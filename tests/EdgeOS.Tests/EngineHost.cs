@@ -17,12 +17,18 @@ public sealed class EngineHost : IDisposable
 
     public EngineHost()
     {
+        // A running EdgeOS would answer in the tests' place.
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, Engine.Port);
+        try { probe.Start(); } catch (System.Net.Sockets.SocketException) { throw new InvalidOperationException($"Port {Engine.Port} is busy: stop the running EdgeOS first."); }
+        probe.Stop();
         _services = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
             $"\"{Path.Combine(TestEnv.Root, "stubs/Services/bin/Debug/net10.0/Services.dll")}\" 57151") { UseShellExecute = false, RedirectStandardOutput = true })!;
         _services.StandardOutput.ReadLine();                // it says so once it listens
         Environment.SetEnvironmentVariable("EDGEOS_MARKETPLACE", Services + "marketplace");
         Environment.SetEnvironmentVariable("EDGEOS_WEATHER", Services + "weather/compact");
         Environment.SetEnvironmentVariable("EDGEOS_NOMINATIM", Services + "nominatim/");
+        // The host programs' installs, registered as stubs/start registers them.
+        System.Diagnostics.Process.Start("sh", $"\"{Path.Combine(TestEnv.Root, "stubs/hosts/setup")}\"")!.WaitForExit();
         Log.Init();
         Settings.Load();
         var ready = new ManualResetEventSlim();
