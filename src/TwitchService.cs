@@ -49,6 +49,11 @@ internal sealed class TwitchService
     // dead connection surfaces as an error instead of a forever-pending task.
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
+    // The environment variables point these at other servers; read again on every call.
+    static string IdUrl => Environment.GetEnvironmentVariable("EDGEOS_TWITCH_ID") is { Length: > 0 } s ? s : "https://id.twitch.tv/oauth2/";
+    static string ApiUrl => Environment.GetEnvironmentVariable("EDGEOS_TWITCH_API") is { Length: > 0 } s ? s : "https://api.twitch.tv/helix/";
+    static string EventSubUrl => Environment.GetEnvironmentVariable("EDGEOS_TWITCH_EVENTSUB") is { Length: > 0 } s ? s : "wss://eventsub.wss.twitch.tv/ws";
+
 
     // Everything mutable is read by the polling timer on another thread and
     // snapshotted for the tab, so one lock around it all is simpler than
@@ -263,7 +268,7 @@ internal sealed class TwitchService
         var cts = _signin = new CancellationTokenSource();
         try
         {
-            using var r = await Http.PostAsync("https://id.twitch.tv/oauth2/device", Form(
+            using var r = await Http.PostAsync(IdUrl + "device", Form(
                 ("client_id", ClientId),
                 ("scopes", string.Join(' ', Scopes))));
             var j = await ReadJson(r);
@@ -307,7 +312,7 @@ internal sealed class TwitchService
             try { await Task.Delay(every * 1000, ct); } catch { return; }
             try
             {
-                using var r = await Http.PostAsync("https://id.twitch.tv/oauth2/token", Form(
+                using var r = await Http.PostAsync(IdUrl + "token", Form(
                     ("client_id", ClientId),
                     ("scopes", string.Join(' ', Scopes)),
                     ("device_code", device),
@@ -386,7 +391,7 @@ internal sealed class TwitchService
         if (t is not null)
         {
             // Revocation is best effort; errors and the response are ignored.
-            try { using (await Http.PostAsync("https://id.twitch.tv/oauth2/revoke", Form(
+            try { using (await Http.PostAsync(IdUrl + "revoke", Form(
                 ("client_id", ClientId), ("token", t.Access)))) { } } catch { }
         }
     }
@@ -429,7 +434,7 @@ internal sealed class TwitchService
     {
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, "https://api.twitch.tv/helix/users");
+            using var req = new HttpRequestMessage(HttpMethod.Get, ApiUrl + "users");
             req.Headers.Add("Client-Id", ClientId);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", t.Access);
             using var r = await Http.SendAsync(req);
@@ -462,7 +467,7 @@ internal sealed class TwitchService
             // With force false, a token with more than five minutes left is kept; Helix calls this
             // before every request, so normally no network is touched.
             if (!force && t.Expires > DateTimeOffset.UtcNow.AddMinutes(5)) return true;
-            using var r = await Http.PostAsync("https://id.twitch.tv/oauth2/token", Form(
+            using var r = await Http.PostAsync(IdUrl + "token", Form(
                 ("client_id", ClientId),
                 ("grant_type", "refresh_token"),
                 ("refresh_token", t.Refresh)));
@@ -509,7 +514,7 @@ internal sealed class TwitchService
         if (t is null) return;
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, "https://id.twitch.tv/oauth2/validate");
+            using var req = new HttpRequestMessage(HttpMethod.Get, IdUrl + "validate");
             req.Headers.Authorization = new AuthenticationHeaderValue("OAuth", t.Access);
             using var r = await Http.SendAsync(req);
             // Only a 401 from validate forces a refresh; any other status or a network error
@@ -534,7 +539,7 @@ internal sealed class TwitchService
             if (!await Refresh(false) && _tok is null)
                 return (401, new JsonObject { ["message"] = "Not signed in to Twitch." });
             var t = _tok!;
-            using var req = new HttpRequestMessage(method, "https://api.twitch.tv/helix/" + path);
+            using var req = new HttpRequestMessage(method, ApiUrl + path);
             req.Headers.Add("Client-Id", ClientId);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", t.Access);
             if (body is not null)
@@ -731,7 +736,7 @@ internal sealed class TwitchService
             using var ws = new ClientWebSocket();
             try
             {
-                await ws.ConnectAsync(new Uri("wss://eventsub.wss.twitch.tv/ws"), ct);
+                await ws.ConnectAsync(new Uri(EventSubUrl), ct);
                 int keepalive = 30;
                 var buf = new byte[65536];
                 bool reconnect = false;

@@ -1,5 +1,6 @@
 // Stand-ins for the servers EdgeOS talks to, which are not reachable from here: the widget
-// marketplace's catalog, MET Norway's forecast and Nominatim (and later the others DESIGN.md lists). One program, listening on
+// marketplace's catalog, MET Norway's forecast and Nominatim, the licence service and Twitch
+// (and later the others DESIGN.md lists). One program, listening on
 // 127.0.0.1 only, on the port given as the first argument (57150 when none is given).
 // stubs/start runs it and points EdgeOS's settings at it.
 using EdgeOS.Services;
@@ -11,6 +12,8 @@ builder.WebHost.ConfigureKestrel(k => k.Listen(System.Net.IPAddress.Loopback, po
 var app = builder.Build();
 Marketplace.Map(app);
 Weather.Map(app);
+License.Map(app);
+Twitch.Map(app);
 app.Start();
 Console.WriteLine($"EdgeOS stand-in services on http://127.0.0.1:{port}/");
 app.WaitForShutdown();

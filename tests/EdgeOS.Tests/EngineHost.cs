@@ -27,6 +27,10 @@ public sealed class EngineHost : IDisposable
         Environment.SetEnvironmentVariable("EDGEOS_MARKETPLACE", Services + "marketplace");
         Environment.SetEnvironmentVariable("EDGEOS_WEATHER", Services + "weather/compact");
         Environment.SetEnvironmentVariable("EDGEOS_NOMINATIM", Services + "nominatim/");
+        Environment.SetEnvironmentVariable("EDGEOS_LICENSE_SERVER", Services + "license");
+        Environment.SetEnvironmentVariable("EDGEOS_TWITCH_ID", Services + "twitch/oauth2/");
+        Environment.SetEnvironmentVariable("EDGEOS_TWITCH_API", Services + "twitch/helix/");
+        Environment.SetEnvironmentVariable("EDGEOS_TWITCH_EVENTSUB", Services.Replace("http:", "ws:") + "twitch/eventsub");
         // The host programs' installs, registered as stubs/start registers them.
         System.Diagnostics.Process.Start("sh", $"\"{Path.Combine(TestEnv.Root, "stubs/hosts/setup")}\"")!.WaitForExit();
         Log.Init();
