@@ -1,6 +1,6 @@
 // Stand-ins for the servers EdgeOS talks to, which are not reachable from here: the widget
-// marketplace's catalog, MET Norway's forecast and Nominatim, the licence service and Twitch
-// (and later the others DESIGN.md lists). One program, listening on
+// marketplace's catalog, MET Norway's forecast and Nominatim, the licence service, Twitch, and the
+// Stream Deck app's Virtual Stream Deck server (on its own fixed port, 28198). One program, listening on
 // 127.0.0.1 only, on the port given as the first argument (57150 when none is given).
 // stubs/start runs it and points EdgeOS's settings at it.
 using EdgeOS.Services;
@@ -8,12 +8,17 @@ using EdgeOS.Services;
 var port = args.Length > 0 ? int.Parse(args[0]) : 57150;
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
-builder.WebHost.ConfigureKestrel(k => k.Listen(System.Net.IPAddress.Loopback, port));
+builder.WebHost.ConfigureKestrel(k =>
+{
+    k.Listen(System.Net.IPAddress.Loopback, port);
+    k.Listen(System.Net.IPAddress.Loopback, StreamDeck.Port);
+});
 var app = builder.Build();
 Marketplace.Map(app);
 Weather.Map(app);
 License.Map(app);
 Twitch.Map(app);
+StreamDeck.Map(app);
 app.Start();
 Console.WriteLine($"EdgeOS stand-in services on http://127.0.0.1:{port}/");
 app.WaitForShutdown();

@@ -14,6 +14,7 @@ public sealed class EngineHost : IDisposable
     /// <summary>The stand-in servers, as stubs/start runs them, on a port of the tests' own.</summary>
     internal const string Services = "http://127.0.0.1:57151/";
     private readonly System.Diagnostics.Process _services;
+    internal static readonly StringBuilder ServicesSaid = new();
 
     public EngineHost()
     {
@@ -24,6 +25,8 @@ public sealed class EngineHost : IDisposable
         _services = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
             $"\"{Path.Combine(TestEnv.Root, "stubs/Services/bin/Debug/net10.0/Services.dll")}\" 57151") { UseShellExecute = false, RedirectStandardOutput = true })!;
         _services.StandardOutput.ReadLine();                // it says so once it listens
+        // What the stand-ins report after that (a deck's presses, …) is kept for the tests to read.
+        Task.Run(() => { for (string? l; (l = _services.StandardOutput.ReadLine()) != null;) lock (ServicesSaid) ServicesSaid.AppendLine(l); });
         Environment.SetEnvironmentVariable("EDGEOS_MARKETPLACE", Services + "marketplace");
         Environment.SetEnvironmentVariable("EDGEOS_WEATHER", Services + "weather/compact");
         Environment.SetEnvironmentVariable("EDGEOS_NOMINATIM", Services + "nominatim/");

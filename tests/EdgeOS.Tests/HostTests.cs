@@ -34,6 +34,7 @@ public class HostTests
         Assert.Equal("Integrations are part of EdgeOS Premium.", (string?)app.Command("we.next")["message"]);
         Assert.Equal("The Steam Launcher is part of EdgeOS Premium.", (string?)app.Request("STEAM_LIBRARY")["message"]);
         Assert.Equal("Streaming widgets are part of EdgeOS Premium.", (string?)app.Request("OBS_DETECT")["message"]);
+        Assert.Equal("The Virtual Stream Deck is part of EdgeOS Premium.", (string?)app.Command("deck.use", new JsonObject { ["name"] = "EdgeOS" })["message"]);
     }
 
     [Fact]
