@@ -34,8 +34,11 @@ public sealed class EngineHost : IDisposable
         Environment.SetEnvironmentVariable("EDGEOS_TWITCH_ID", Services + "twitch/oauth2/");
         Environment.SetEnvironmentVariable("EDGEOS_TWITCH_API", Services + "twitch/helix/");
         Environment.SetEnvironmentVariable("EDGEOS_TWITCH_EVENTSUB", Services.Replace("http:", "ws:") + "twitch/eventsub");
-        // The host programs' installs, registered as stubs/start registers them.
-        System.Diagnostics.Process.Start("sh", $"\"{Path.Combine(TestEnv.Root, "stubs/hosts/setup")}\"")!.WaitForExit();
+        // The host programs' installs, registered as stubs/start registers them. Mono keeps the
+        // home it started with for the registry, so the setup writes there.
+        var setup = new System.Diagnostics.ProcessStartInfo("sh", $"\"{Path.Combine(TestEnv.Root, "stubs/hosts/setup")}\"") { UseShellExecute = false };
+        setup.EnvironmentVariables["HOME"] = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+        System.Diagnostics.Process.Start(setup)!.WaitForExit();
         Log.Init();
         Settings.Load();
         var ready = new ManualResetEventSlim();
