@@ -8,7 +8,7 @@ namespace EdgeOS.Tests;
 /// <summary>The Virtual Stream Deck against the Stream Deck app's stand-in, and the crypto and
 /// pictures it rests on.</summary>
 [Collection("engine")]
-public class DeckTests
+public class DeckTests(EngineHost host)
 {
     [Fact]
     public void BehindTheLicenceADeckIsMadeShownPressedAndPaged()
@@ -40,6 +40,12 @@ public class DeckTests
             decks.NextPage(target);
             Wait(() => (int)Deck()["page"]! == 1);
             Assert.Equal(new[] { "Music", "Volume Up", "Volume Down", "Discord" }, Deck()["keys"]!.AsArray().Select(k => (string?)k!["title"]));
+
+            // Stream Deck going away leaves the deck on; it pairs again with the new server and
+            // shows that server's first page by itself.
+            host.StartServices();
+            Assert.True((bool)Deck()["enabled"]!);
+            Wait(() => (bool)Deck()["connected"]! && (int)Deck()["page"]! == 0 && Deck()["keys"]!.AsArray().Count == 8, 30000);
         }
         finally { decks.SetEnabled(false); }
     }

@@ -13,7 +13,7 @@ public sealed class EngineHost : IDisposable
 
     /// <summary>The stand-in servers, as stubs/start runs them, on a port of the tests' own.</summary>
     internal const string Services = "http://127.0.0.1:57151/";
-    private readonly System.Diagnostics.Process _services;
+    private System.Diagnostics.Process? _services;
     internal static readonly StringBuilder ServicesSaid = new();
 
     public EngineHost()
@@ -22,11 +22,7 @@ public sealed class EngineHost : IDisposable
         var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, Engine.Port);
         try { probe.Start(); } catch (System.Net.Sockets.SocketException) { throw new InvalidOperationException($"Port {Engine.Port} is busy: stop the running EdgeOS first."); }
         probe.Stop();
-        _services = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
-            $"\"{Path.Combine(TestEnv.Root, "stubs/Services/bin/Debug/net10.0/Services.dll")}\" 57151") { UseShellExecute = false, RedirectStandardOutput = true })!;
-        _services.StandardOutput.ReadLine();                // it says so once it listens
-        // What the stand-ins report after that (a deck's presses, …) is kept for the tests to read.
-        Task.Run(() => { for (string? l; (l = _services.StandardOutput.ReadLine()) != null;) lock (ServicesSaid) ServicesSaid.AppendLine(l); });
+        StartServices();
         Environment.SetEnvironmentVariable("EDGEOS_MARKETPLACE", Services + "marketplace");
         Environment.SetEnvironmentVariable("EDGEOS_WEATHER", Services + "weather/compact");
         Environment.SetEnvironmentVariable("EDGEOS_NOMINATIM", Services + "nominatim/");
@@ -56,6 +52,18 @@ public sealed class EngineHost : IDisposable
         Engine.Start();
     }
 
+    /// <summary>Starts the stand-in servers, or stops them and starts them again.</summary>
+    internal void StartServices()
+    {
+        if (_services != null) { _services.Kill(); _services.WaitForExit(); }
+        _services = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
+            $"\"{Path.Combine(TestEnv.Root, "stubs/Services/bin/Debug/net10.0/Services.dll")}\" 57151") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = _services.StandardOutput;
+        output.ReadLine();                                   // it says so once it listens
+        // What the stand-ins report after that (a deck's presses, …) is kept for the tests to read.
+        Task.Run(() => { for (string? l; (l = output.ReadLine()) != null;) lock (ServicesSaid) ServicesSaid.AppendLine(l); });
+    }
+
     /// <summary>Runs on the UI thread and hands back what it gives.</summary>
     internal T OnUi<T>(Func<T> f)
     {
@@ -66,7 +74,7 @@ public sealed class EngineHost : IDisposable
 
     public void Dispose()
     {
-        try { _services.Kill(); } catch { }
+        try { _services?.Kill(); } catch { }
         Engine.Stop();
         Ui.Post(_ => Application.ExitThread(), null);
     }

@@ -106,6 +106,29 @@ public class PerformanceTests(EngineHost host)
     }
 
     [Fact]
+    public void TheTrayMenuOpensPausesResumesAndQuits()
+    {
+        int shown = 0, quit = 0;
+        var items = host.OnUi(() =>
+        {
+            var tray = new Tray(host.Engine, () => shown++, () => quit++);
+            tray.Notify("EdgeOS", "Tray check.");
+            var icon = (NotifyIcon)typeof(Tray).GetField("_icon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(tray)!;
+            return (tray, icon.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().ToDictionary(i => i.Text));
+        });
+        try
+        {
+            host.OnUi(() => { items.Item2["Pause"].PerformClick(); return 0; });
+            Assert.Equal("pause", host.Engine.PerfState);
+            host.OnUi(() => { items.Item2["Resume"].PerformClick(); items.Item2["Open EdgeOS"].PerformClick(); items.Item2["Quit"].PerformClick(); return 0; });
+            Assert.Equal("run", host.Engine.PerfState);
+            Assert.Equal((1, 1), (shown, quit));
+            Assert.Contains("tray: EdgeOS — Tray check.", EngineLog());
+        }
+        finally { host.OnUi(() => { items.tray.Dispose(); return 0; }); }
+    }
+
+    [Fact]
     public void WhatTheInterfaceCostsAndGivingMemoryBack()
     {
         using var app = Surface.Connect("app");
