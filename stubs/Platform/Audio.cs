@@ -87,17 +87,25 @@ namespace NAudio.CoreAudioApi
         public void Dispose() { }
     }
 
-    public class AudioEndpointVolume : IDisposable
+    /// <summary>What a device's and an app's volume have alike here: a level 0–1 (Windows refuses
+    /// any other) and a mute.</summary>
+    public abstract class LevelControl : IDisposable
     {
-        private readonly Level _l;
-        internal AudioEndpointVolume(Level l) { _l = l; }
-        public float MasterVolumeLevelScalar
+        private protected readonly Level L;
+        private protected LevelControl(Level l) { L = l; }
+        private protected float Scalar
         {
-            get => _l.Volume;
-            set => _l.Volume = value is >= 0f and <= 1f ? value : throw new ArgumentOutOfRangeException(nameof(value));
+            get => L.Volume;
+            set => L.Volume = value is >= 0f and <= 1f ? value : throw new ArgumentOutOfRangeException(nameof(value));
         }
-        public bool Mute { get => _l.Mute; set => _l.Mute = value; }
+        public bool Mute { get => L.Mute; set => L.Mute = value; }
         public void Dispose() { }
+    }
+
+    public class AudioEndpointVolume : LevelControl
+    {
+        internal AudioEndpointVolume(Level l) : base(l) { }
+        public float MasterVolumeLevelScalar { get => Scalar; set => Scalar = value; }
     }
 
     public class AudioMeterInformation
@@ -137,16 +145,9 @@ namespace NAudio.CoreAudioApi
         public void Dispose() { }
     }
 
-    public class SimpleAudioVolume : IDisposable
+    public class SimpleAudioVolume : LevelControl
     {
-        private readonly Level _l;
-        internal SimpleAudioVolume(Level l) { _l = l; }
-        public float Volume
-        {
-            get => _l.Volume;
-            set => _l.Volume = value is >= 0f and <= 1f ? value : throw new ArgumentOutOfRangeException(nameof(value));
-        }
-        public bool Mute { get => _l.Mute; set => _l.Mute = value; }
-        public void Dispose() { }
+        internal SimpleAudioVolume(Level l) : base(l) { }
+        public float Volume { get => Scalar; set => Scalar = value; }
     }
 }
