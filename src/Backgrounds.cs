@@ -5,4 +5,11 @@ namespace EdgeOS.App;
 internal static class Backgrounds
 {
     public static readonly string Dir = Path.Combine(Log.DataDir, "backgrounds");
+
+    /// <summary>The picture a look's address points to under /backgrounds/, by its file name; null
+    /// for any other address.</summary>
+    public static string? FileOf(string url) =>
+        url.IndexOf("/backgrounds/", StringComparison.Ordinal) is var i and >= 0
+            ? Uri.UnescapeDataString(url.Substring(i + "/backgrounds/".Length))
+            : null;
 }

@@ -46,8 +46,8 @@ internal static class LayoutShare
             case JsonArray a:
                 foreach (var x in a) Left(x, left);
                 break;
-            case JsonValue v when v.TryGetValue(out string? s) && s.IndexOf("/backgrounds/", StringComparison.Ordinal) is var i and >= 0:
-                left.Add("picture " + Uri.UnescapeDataString(s.Substring(i + "/backgrounds/".Length)));
+            case JsonValue v when v.TryGetValue(out string? s) && Backgrounds.FileOf(s) is { } picture:
+                left.Add("picture " + picture);
                 break;
         }
     }

@@ -234,10 +234,7 @@ internal static class Skins
         var pictures = new SortedSet<string>(StringComparer.Ordinal);
         Rewrite(skin, s =>
         {
-            var i = s.IndexOf("/backgrounds/", StringComparison.Ordinal);
-            if (i < 0) return null;
-            var file = Uri.UnescapeDataString(s.Substring(i + "/backgrounds/".Length));
-            if (file.Contains('/') || !File.Exists(Path.Combine(Backgrounds.Dir, file))) return null;
+            if (Backgrounds.FileOf(s) is not { } file || file.Contains('/') || !File.Exists(Path.Combine(Backgrounds.Dir, file))) return null;
             pictures.Add(file);
             return "pictures/" + file;
         });
@@ -262,8 +259,7 @@ internal static class Skins
         Rewrite(skin.DeepClone(), s =>
         {
             if (s.StartsWith("pictures/")) pictures.Add(s.Substring("pictures/".Length));
-            else if (s.IndexOf("/backgrounds/", StringComparison.Ordinal) is var i and >= 0)
-                pictures.Add(Uri.UnescapeDataString(s.Substring(i + "/backgrounds/".Length)));
+            else if (Backgrounds.FileOf(s) is { } file) pictures.Add(file);
             return null;
         });
         return new JsonObject

@@ -10,6 +10,9 @@ namespace EdgeOS.Tests;
 [Collection("engine")]
 public class DeckTests(EngineHost host)
 {
+    private static Bitmap Png(string dataUri) =>
+        new(new MemoryStream(Convert.FromBase64String(dataUri.Substring("data:image/png;base64,".Length))));
+
     [Fact]
     public void BehindTheLicenceADeckIsMadeShownPressedAndPaged()
     {
@@ -28,7 +31,7 @@ public class DeckTests(EngineHost host)
 
             Wait(() => { lock (icons) return icons.Count(i => i.Value.Length > 0) == 8; });
             string uri; lock (icons) uri = icons[2];
-            using (var png = new Bitmap(new MemoryStream(Convert.FromBase64String(uri.Substring("data:image/png;base64,".Length)))))
+            using (var png = Png(uri))
             {
                 Assert.Equal(new Size(120, 120), png.Size);
                 Assert.Equal(Color.FromArgb(255, 240, 240, 240), png.GetPixel(94, 60));     // the drawn ring
@@ -74,7 +77,7 @@ public class DeckTests(EngineHost host)
         var rgba = ImageCodec.Lz4Decompress(block, 16);
         ImageCodec.BgraToRgba(rgba);
         var uri = ImageCodec.PngDataUri(rgba, 2, 2);
-        using var png = new Bitmap(new MemoryStream(Convert.FromBase64String(uri.Substring("data:image/png;base64,".Length))));
+        using var png = Png(uri);
         Assert.Equal(Color.FromArgb(255, 0, 0, 255), png.GetPixel(0, 0));
         Assert.Equal(Color.FromArgb(128, 255, 0, 0), png.GetPixel(1, 0));
         Assert.Equal(0, png.GetPixel(0, 1).A);

@@ -13,7 +13,7 @@ public class PerformanceTests(EngineHost host)
 
     private static JsonObject Rules(string json) => (JsonObject)JsonNode.Parse(json)!;
 
-    private static string EngineLog() => File.ReadAllText(Path.Combine(Log.DataDir, "edgeos.log"));
+    internal static string EngineLog() => File.ReadAllText(Path.Combine(Log.DataDir, "edgeos.log"));
 
     [Fact]
     public void PauseWakeStopAndResumeByHand()
