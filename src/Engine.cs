@@ -282,10 +282,13 @@ internal sealed class Engine
         return tcs.Task;
     }
 
+    private bool _detected;   // the first detection always counts as a change from "starting"
+
     private void Detect()
     {
         var now = EdgeDetector.Detect();
-        if (now.SameAs(Edge)) return;
+        if (_detected && now.SameAs(Edge)) return;
+        _detected = true;
 
         Log.Write($"EDGE: {now.Mode} — {now.Detail}" + (now.Display == null ? "" : $" [{now.Display.Bounds}]"));
         Edge = now;

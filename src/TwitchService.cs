@@ -440,7 +440,7 @@ internal sealed class TwitchService
             using var r = await Http.SendAsync(req);
             // An empty data array or a non-JSON body yields null and the sign-in is treated as
             // failed.
-            var u = (await ReadJson(r))?["data"]?[0];
+            var u = First(await ReadJson(r));
             if (u is null) return false;
             t.UserId = u["id"]!.GetValue<string>();
             t.Login = u["login"]?.GetValue<string>() ?? "";
@@ -572,6 +572,9 @@ internal sealed class TwitchService
             ? (false, Err(r.body, $"Twitch said no ({r.status})."), null)
             : (true, done, extra);
 
+    // The first entry of a Helix answer's data, or null when Twitch found nothing.
+    static JsonNode? First(JsonNode? body) => body?["data"] is JsonArray { Count: > 0 } a ? a[0] : null;
+
     // GET with the Ok check every Twitch read needs: a request that failed
     // in either layer yields null instead of a JsonNode that reads as "no data".
     async Task<JsonNode?> Get(string path)
@@ -656,7 +659,7 @@ internal sealed class TwitchService
                 _subPoints = sb["points"]?.GetValue<long>() ?? _subPoints;
             }
             if (chatters.Result?["total"] is { } th) _chatters = th.GetValue<int>();
-            if (ads.Result?["data"]?[0] is JsonObject ad)
+            if (First(ads.Result) is JsonObject ad)
                 _ads = new JsonObject
                 {
                     ["next"] = ad["next_ad_at"]?.DeepClone(),
@@ -668,15 +671,15 @@ internal sealed class TwitchService
                 };
             // Offline only: while live, title and category come from the streams response and
             // channel.update, and this slower read would overwrite them with older values.
-            if (channel.Result?["data"]?[0] is JsonObject c && !_live)
+            if (First(channel.Result) is JsonObject c && !_live)
             {
                 _title = c["title"]?.GetValue<string>() ?? "";
                 _game = c["game_name"]?.GetValue<string>() ?? "";
                 _gameId = c["game_id"]?.GetValue<string>() ?? "";
                 if (c["tags"] is JsonArray ct) _tags = (JsonArray)ct.DeepClone();
             }
-            if (chat.Result?["data"]?[0] is JsonObject cs) _chatCfg = ChatCfg(cs, false);
-            if (shield.Result?["data"]?[0] is JsonObject sh)
+            if (First(chat.Result) is JsonObject cs) _chatCfg = ChatCfg(cs, false);
+            if (First(shield.Result) is JsonObject sh)
                 _shield = sh["is_active"]?.GetValue<bool>() ?? false;
             _polled = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
@@ -1125,10 +1128,10 @@ internal sealed class TwitchService
                 // Any non-2xx answer returns at once with Twitch's message, without adding a feed
                 // item.
                 if (s is < 200 or >= 300) return Outcome((s, b2), "");
-                var clip = b2?["data"]?[0]?["id"]?.GetValue<string>() ?? "";
+                var clip = First(b2)?["id"]?.GetValue<string>() ?? "";
                 var url = "https://clips.twitch.tv/" + clip;
                 Feed(Item("clip", "", "clip made"), new JsonObject { ["url"] = url });
-                return (true, "Clip made.", new JsonObject { ["url"] = url, ["edit"] = b2?["data"]?[0]?["edit_url"]?.DeepClone() });
+                return (true, "Clip made.", new JsonObject { ["url"] = url, ["edit"] = First(b2)?["edit_url"]?.DeepClone() });
             }
             case "marker":
             {
@@ -1241,7 +1244,7 @@ internal sealed class TwitchService
                     ["broadcaster_id"] = id, ["sender_id"] = id, ["message"] = say[..Math.Min(500, say.Length)],
                 });
                 // 200 does not mean sent: Twitch reports the drop in the body.
-                bool dropped = b2?["data"]?[0]?["is_sent"]?.GetValue<bool>() == false;
+                bool dropped = First(b2)?["is_sent"]?.GetValue<bool>() == false;
                 if (dropped)
                     return (false, b2!["data"]![0]!["drop_reason"]?["message"]?.GetValue<string>()
                         ?? "Twitch did not send it.", null);
@@ -1316,8 +1319,8 @@ internal sealed class TwitchService
                 {
                     string gid = field("gameId");
                     if (gid.Length == 0 && field("game") is { Length: > 0 } fg)
-                        gid = (await Get($"games?name={Uri.EscapeDataString(fg)}"))
-                                ?["data"]?[0]?["id"]?.GetValue<string>() ?? "";
+                        gid = First(await Get($"games?name={Uri.EscapeDataString(fg)}"))
+                                ?["id"]?.GetValue<string>() ?? "";
                     if (gid.Length == 0) return (false, "That category was not found.", null);
                     patch["game_id"] = gid;
                 }
@@ -1373,7 +1376,7 @@ internal sealed class TwitchService
     {
         var (s, b) = await Helix(new HttpMethod("PATCH"),
             $"chat/settings?broadcaster_id={id}&moderator_id={id}", patch);
-        if (s is >= 200 and < 300 && b?["data"]?[0] is JsonObject cs)
+        if (s is >= 200 and < 300 && First(b) is JsonObject cs)
         {
             // The cache is updated only from Twitch's reply, so it holds the settings Twitch
             // actually applied, including clamped values.
@@ -1416,7 +1419,7 @@ internal sealed class TwitchService
         // rather than "not found".
         if (login.Length == 0) return null;
         var body = await Get("users?login=" + Uri.EscapeDataString(login));
-        return body?["data"]?[0]?["id"]?.GetValue<string>();
+        return First(body)?["id"]?.GetValue<string>();
     }
 
     // ---- token store ----------------------------------------------------------

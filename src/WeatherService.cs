@@ -37,7 +37,7 @@ sealed class WeatherService
 
     static HttpClient MakeHttp()
     {
-        // Turns on gzip, deflate and brotli. One client is shared by both services and carries the
+        // Turns on gzip and deflate. One client is shared by both services and carries the
         // identifying User-Agent on every request.
         var h = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate });
         h.Timeout = TimeSpan.FromSeconds(20);

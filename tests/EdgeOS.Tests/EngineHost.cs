@@ -48,8 +48,12 @@ public sealed class EngineHost : IDisposable
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
+        // It starts as on a PC where the panel is not plugged in yet, and then it is.
+        PanelTests.World("monitor DEL40F2 0 0 1920 1080 primary");
         Engine = new Engine(Ui);
         Engine.Start();
+        SpinWait.SpinUntil(() => Engine.Edge.Detail != "starting", 15000);
+        PanelTests.World(null);
     }
 
     /// <summary>Starts the stand-in servers, or stops them and starts them again.</summary>

@@ -59,6 +59,9 @@ public class PanelTests
             World("monitor DEL40F2 0 0 1920 1080 primary");
             var gone = EdgeWhen(desk, e => !(bool)e["found"]!);
             Assert.StartsWith("No XENEON EDGE display found", (string?)gone["detail"]);
+            // The engine started without the panel: its first detection said so too.
+            Assert.StartsWith("EDGE: NotFound — No XENEON EDGE display found",
+                System.Text.RegularExpressions.Regex.Match(PerformanceTests.EngineLog(), "EDGE: .*").Value);
         }
         finally { icue.Kill(); World(null); }
     }

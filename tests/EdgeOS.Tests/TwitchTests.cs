@@ -41,6 +41,7 @@ public class TwitchTests
         Wait(() => (bool)Now()["live"]! && (long)Now()["followers"]! == 1284, 15000);
         Assert.Equal("Title changed.", twitch.Action(new JsonObject { ["op"] = "title", ["text"] = "Panel night" }).Result.error);
         Wait(() => (string?)Now()["title"] == "Panel night", 15000);
+        Assert.Equal("That category was not found.", twitch.Action(new JsonObject { ["op"] = "game", ["game"] = "Nope Game" }).Result.error);
 
         Wait(() => PerformanceTests.EngineLog().Contains("EventSub listening for 21 of 21"), 15000);
         Assert.True(twitch.Action(new JsonObject { ["op"] = "say", ["text"] = "hello chat" }).Result.ok);
