@@ -105,12 +105,15 @@ internal static class Skins
         // Pictures go where the server serves backdrops from; the look is pointed at them there.
         Directory.CreateDirectory(Backgrounds.Dir);
         var moved = new Dictionary<string, string>();
-        foreach (var e in zip.Entries.Where(e => e.FullName.StartsWith("pictures/") && e.Name.Length > 0))
+        foreach (var e in zip.Entries.Where(e => e.FullName.StartsWith("pictures/") && Backgrounds.Types.Contains(Path.GetExtension(e.Name).ToLowerInvariant())))
         {
             var name = e.Name;
             var to = Path.Combine(Backgrounds.Dir, name);
-            if (File.Exists(to) && new FileInfo(to).Length != e.Length) to = Path.Combine(Backgrounds.Dir, name = id + "-" + name);
-            e.ExtractToFile(to, true);
+            var bytes = new MemoryStream();
+            using (var src = e.Open()) src.CopyTo(bytes);
+            // Another skin's picture of the same name stays; this one is kept beside it.
+            if (File.Exists(to) && !File.ReadAllBytes(to).SequenceEqual(bytes.ToArray())) to = Path.Combine(Backgrounds.Dir, name = id + "-" + name);
+            File.WriteAllBytes(to, bytes.ToArray());
             moved["pictures/" + e.Name] = "/backgrounds/" + Uri.EscapeDataString(name);
         }
         Rewrite(skin, s => moved.TryGetValue(s, out var url) ? url : null);
@@ -243,6 +246,11 @@ internal static class Skins
             using (var w = new StreamWriter(zip.CreateEntry("skin.json").Open(), new UTF8Encoding(false)))
                 w.Write(skin.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             foreach (var p in pictures) zip.CreateEntryFromFile(Path.Combine(Backgrounds.Dir, p), "pictures/" + p);
+            // The custom widgets the layouts show travel too, where Install looks for them.
+            foreach (var wid in CustomTiles(skin["layouts"]).Distinct().Where(w => w == CustomWidgets.Slug(w)))
+                if (Directory.Exists(Path.Combine(CustomWidgets.Dir, wid)))
+                    foreach (var f in Directory.GetFiles(Path.Combine(CustomWidgets.Dir, wid), "*", SearchOption.AllDirectories))
+                        zip.CreateEntryFromFile(f, $"widgets/{wid}/" + f.Substring(Path.Combine(CustomWidgets.Dir, wid).Length + 1).Replace('\\', '/'));
         }
         File.Move(path + ".part", path, overwrite: true);
         return new JsonObject
@@ -270,6 +278,15 @@ internal static class Skins
             ["widgets"] = new JsonArray(Widgets(entries ?? new()).Select(w => (JsonNode)w).ToArray()),
         };
     }
+
+    /// <summary>The ids of the custom widget tiles anywhere in the layouts.</summary>
+    private static IEnumerable<string> CustomTiles(JsonNode? node) => node switch
+    {
+        JsonObject o when Str(o["widget"]) == "custom" => Str(o["options"]?["id"]) is { } id ? new[] { id } : Array.Empty<string>(),
+        JsonObject o => o.SelectMany(kv => CustomTiles(kv.Value)),
+        JsonArray a => a.SelectMany(CustomTiles),
+        _ => Array.Empty<string>(),
+    };
 
     private static IEnumerable<string> Widgets(IEnumerable<string> entries) =>
         entries.Where(e => e.StartsWith("widgets/")).Select(e => e.Split('/')[1]).Where(w => w.Length > 0).Distinct();

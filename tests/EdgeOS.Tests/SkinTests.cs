@@ -51,15 +51,26 @@ public class SkinTests
         Directory.CreateDirectory(Backgrounds.Dir);
         File.WriteAllText(Path.Combine(Backgrounds.Dir, "night sky.jpg"), "jpg");
         Settings.Update(d => d["appearance"]!["dashboard"] = JsonNode.Parse("""{"image":"/backgrounds/night%20sky.jpg"}"""));
+        // The layout shows a custom widget: it travels with the skin.
+        Assert.True(CustomWidgets.Import(Package("stopwatch.zip", ("index.html", "<p>stopwatch</p>"))).ok);
+        var layout = Settings.Snapshot()["profiles"]![0]!["desktop"]!;
+        Settings.Update(d => d["profiles"]![0]!["desktop"] = JsonNode.Parse("""{"cols":12,"rows":4,"items":[{"widget":"custom","options":{"id":"stopwatch"},"x":0,"y":0,"w":4,"h":2}]}"""));
         var path = Path.Combine(TestEnv.Home, "Night.edgeskin");
         var done = Skins.Export(path, new JsonObject { ["name"] = "Night", ["layouts"] = true }, Settings.Snapshot());
         Assert.Equal("""["night sky.jpg"]""", done["pictures"]!.ToJsonString());
         using (var zip = ZipFile.OpenRead(path))
-            Assert.Equal(new[] { "skin.json", "pictures/night sky.jpg" }, zip.Entries.Select(e => e.FullName));
+            Assert.Equal(new[] { "skin.json", "pictures/night sky.jpg", "widgets/stopwatch/index.html" },
+                zip.Entries.Select(e => e.FullName).Where(e => !e.EndsWith(".json") || e == "skin.json"));
+        CustomWidgets.Uninstall("stopwatch");
         var look = Skins.Inspect(path);
         Assert.Equal("Night", (string?)look["name"]);
         Assert.Contains("desktop", look["holds"]!["layouts"]!.AsArray().Select(k => (string?)k));
-        Skins.Discard((string)look["token"]!);
+        Assert.Equal("""["stopwatch"]""", look["holds"]!["widgets"]!.ToJsonString());
+        Skins.Install((string)look["token"]!, true);
+        Assert.Contains(CustomWidgets.List(), w => (string?)w!["id"] == "stopwatch");
+        Skins.Remove("night");
+        CustomWidgets.Uninstall("stopwatch");
+        Settings.Update(d => d["profiles"]![0]!["desktop"] = layout.DeepClone());
 
         var text = Path.Combine(TestEnv.Home, "skin.txt");
         File.WriteAllText(text, "not a zip");
@@ -71,19 +82,23 @@ public class SkinTests
     [Fact]
     public void WidgetsComeOnlyWithTheRiskyPartsAndUndoTakesBackTheLastApply()
     {
-        var file = Package("tools.edgeskin", ("skin.json", """{"format":"edgeos-skin","version":1,"id":"tools","name":"Tools","appearance":{"dashboard":{"bg":"#010101"}}}"""),
-                           ("widgets/timer/index.html", "<p>timer</p>"));
+        var file = Package("tools.edgeskin", ("skin.json", """{"format":"edgeos-skin","version":1,"id":"tools","name":"Tools","appearance":{"dashboard":{"bg":"#010101","image":"pictures/same.png"}}}"""),
+                           ("widgets/timer/index.html", "<p>timer</p>"), ("pictures/same.png", "one"), ("pictures/page.html", "<script></script>"));
         var look = Skins.Inspect(file);
         Assert.True((bool)look["risky"]!);
         Assert.False((bool)look["premium"]!);
         Assert.False(Skins.Install((string)look["token"]!, false).pairKeys);
         Assert.DoesNotContain(CustomWidgets.List(), w => (string?)w!["id"] == "timer");
+        Assert.False(File.Exists(Path.Combine(Backgrounds.Dir, "page.html")));       // pictures/ carries pictures only
         Assert.True(Skins.Install((string)Skins.Inspect(file)["token"]!, true).pairKeys);
         Assert.Contains(CustomWidgets.List(), w => (string?)w!["id"] == "timer");
 
         // Free keeps the Premium parts it has stored, and only the last apply is taken back.
         Settings.Update(d => d["appearance"]!["theme"] = "ocean");
-        Skins.Install((string)Skins.Inspect(Package("dusk.edgeskin", ("skin.json", Dusk)))["token"]!, false);
+        // Dusk brings a picture of the same name and size: each skin keeps its own.
+        Skins.Install((string)Skins.Inspect(Package("dusk.edgeskin", ("skin.json", Dusk.Replace("dusk.png", "same.png")), ("pictures/same.png", "two")))["token"]!, false);
+        string Picture(string id) => File.ReadAllText(Path.Combine(Backgrounds.Dir, Backgrounds.FileOf((string)Skins.Get(id)!["appearance"]!["dashboard"]!["image"]!)!));
+        Assert.Equal(("one", "two"), (Picture("tools"), Picture("dusk")));
         Assert.Equal("", Skins.Apply("tools", "default", true, Tier.Free).error);
         Assert.Equal("", Skins.Apply("dusk", "default", true, Tier.Free).error);
         Assert.Equal("\"ocean\"", Appearance("theme"));
