@@ -19,7 +19,6 @@ internal static class CustomWidgets
 
     // What the import learned about a package, kept beside its files so List need not guess.
     private const string InfoFile = "edgeos-widget.json";
-    private const long MaxDownload = 50L * 1024 * 1024;
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
 
     private static string CatalogUrl =>
@@ -124,7 +123,6 @@ internal static class CustomWidgets
     /// <summary>Downloads a package from the marketplace and imports it.</summary>
     public static async Task<(bool ok, string message)> InstallFromUrl(string url)
     {
-        if (!url.StartsWith("https://")) return (false, "Only https downloads are allowed.");
         var file = Path.Combine(Path.GetTempPath(), "edgeos-" + Guid.NewGuid().ToString("N") +
             (Path.GetExtension(new Uri(url).AbsolutePath).ToLowerInvariant() == ".icuewidget" ? ".icuewidget" : ".zip"));
         try
@@ -132,17 +130,8 @@ internal static class CustomWidgets
             using (var res = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
             {
                 if (!res.IsSuccessStatusCode) return (false, $"The download failed (HTTP {(int)res.StatusCode}).");
-                if (res.Content.Headers.ContentLength > MaxDownload) return (false, "That widget is too large.");
-                using var src = await res.Content.ReadAsStreamAsync();
                 using var dst = File.Create(file);
-                var buf = new byte[81920];
-                long total = 0;
-                int n;
-                while ((n = await src.ReadAsync(buf, 0, buf.Length)) > 0)
-                {
-                    if ((total += n) > MaxDownload) return (false, "That widget is too large.");
-                    dst.Write(buf, 0, n);
-                }
+                await res.Content.CopyToAsync(dst);
             }
             var (ok, message, _) = Import(file);
             return (ok, message);

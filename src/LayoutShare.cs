@@ -11,8 +11,6 @@ internal static class LayoutShare
 {
     private const string Format = "edgeos-layout";
     private const int Version = 1;
-    // A layout is a few kilobytes; anything this large is some other file.
-    private const long MaxBytes = 4L * 1024 * 1024;
 
     /// <summary>A file name the layout's name can be saved under on Windows.</summary>
     public static string SafeName(string name)
@@ -55,18 +53,13 @@ internal static class LayoutShare
     /// <summary>The share the file holds, or InvalidDataException saying why not.</summary>
     public static JsonObject Read(string path)
     {
-        if (new FileInfo(path).Length > MaxBytes) throw new InvalidDataException("That file is too large to be an EdgeOS layout.");
         JsonObject? doc;
         try { doc = JsonNode.Parse(File.ReadAllText(path)) as JsonObject; }
         catch (JsonException) { doc = null; }
         string? format = null;
-        int version = 0;
         if (doc?["format"] is JsonValue f) f.TryGetValue(out format);
-        if (doc?["version"] is JsonValue n) n.TryGetValue(out version);
         if (doc == null || format != Format || doc["data"] is not JsonObject)
             throw new InvalidDataException("That is not an EdgeOS layout file. Choose a file that EdgeOS exported (.edgelayout).");
-        if (version > Version)
-            throw new InvalidDataException("That layout was made by a newer EdgeOS. Update EdgeOS to open it.");
         doc.Remove("format");
         doc.Remove("version");
         return doc;

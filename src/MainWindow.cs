@@ -19,7 +19,6 @@ internal sealed class MainWindow : Form
         _ = WebView.Open(_view, url, "app window");
     }
 
-
     /// <summary>Shows the window, out of the taskbar if minimized, in front of everything.</summary>
     public void Reveal()
     {

@@ -11,7 +11,7 @@ namespace EdgeOS.App;
 internal static class Native
 {
     [StructLayout(LayoutKind.Sequential)]
-    public struct RECT : IEquatable<RECT>
+    public struct RECT
     {
         public int Left, Top, Right, Bottom;
 
@@ -31,9 +31,6 @@ internal static class Native
             return r.IsEmpty ? default : r;
         }
 
-        public bool Equals(RECT o) => Left == o.Left && Top == o.Top && Right == o.Right && Bottom == o.Bottom;
-        public override bool Equals(object? obj) => obj is RECT r && Equals(r);
-        public override int GetHashCode() => ((Left * 31 + Top) * 31 + Right) * 31 + Bottom;
         public override string ToString() => $"{Left},{Top} {Width}x{Height}";
     }
 

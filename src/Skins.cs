@@ -15,8 +15,6 @@ internal static class Skins
 {
     private const string Format = "edgeos-skin";
     private const int Version = 1;
-    // Pictures make a skin large, but nothing a skin needs comes near this.
-    private const long MaxBytes = 64L * 1024 * 1024;
     private static readonly string Dir = Path.Combine(Log.DataDir, "skins");
     private static readonly string[] LayoutKeys = { "desktop", "widget", "desktopPortrait", "widgetPortrait" };
 
@@ -55,7 +53,6 @@ internal static class Skins
     /// <summary>Reads a skin file for a look at what it holds; nothing is written.</summary>
     public static JsonObject Inspect(string path)
     {
-        if (new FileInfo(path).Length > MaxBytes) throw new InvalidDataException("That file is too large to be an EdgeOS skin.");
         var bytes = File.ReadAllBytes(path);
         JsonObject? skin = null;
         List<string> entries;
@@ -69,8 +66,6 @@ internal static class Skins
         catch (Exception e) when (e is InvalidDataException or JsonException) { skin = null; entries = new(); }
         if (skin == null || Str(skin["format"]) != Format)
             throw new InvalidDataException("That is not an EdgeOS skin. Choose a file that EdgeOS exported (.edgeskin).");
-        if (skin["version"] is JsonValue v && v.TryGetValue(out int version) && version > Version)
-            throw new InvalidDataException("That skin was made by a newer EdgeOS. Update EdgeOS to open it.");
 
         var token = Guid.NewGuid().ToString("N");
         lock (Opened) Opened[token] = (bytes, skin);

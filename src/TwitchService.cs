@@ -50,10 +50,18 @@ internal sealed class TwitchService
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     // The environment variables point these at other servers; read again on every call.
-    static string IdUrl => Environment.GetEnvironmentVariable("EDGEOS_TWITCH_ID") is { Length: > 0 } s ? s : "https://id.twitch.tv/oauth2/";
-    static string ApiUrl => Environment.GetEnvironmentVariable("EDGEOS_TWITCH_API") is { Length: > 0 } s ? s : "https://api.twitch.tv/helix/";
-    static string EventSubUrl => Environment.GetEnvironmentVariable("EDGEOS_TWITCH_EVENTSUB") is { Length: > 0 } s ? s : "wss://eventsub.wss.twitch.tv/ws";
-
+    static string IdUrl =>
+        Environment.GetEnvironmentVariable("EDGEOS_TWITCH_ID") is { Length: > 0 } s
+            ? s
+            : "https://id.twitch.tv/oauth2/";
+    static string ApiUrl =>
+        Environment.GetEnvironmentVariable("EDGEOS_TWITCH_API") is { Length: > 0 } s
+            ? s
+            : "https://api.twitch.tv/helix/";
+    static string EventSubUrl =>
+        Environment.GetEnvironmentVariable("EDGEOS_TWITCH_EVENTSUB") is { Length: > 0 } s
+            ? s
+            : "wss://eventsub.wss.twitch.tv/ws";
 
     // Everything mutable is read by the polling timer on another thread and
     // snapshotted for the tab, so one lock around it all is simpler than

@@ -18,10 +18,7 @@ internal sealed class Updater
 
     public event Action? Changed;
 
-    private static string Feed =>
-        Environment.GetEnvironmentVariable("EDGEOS_UPDATES") is { Length: > 0 } s
-            ? s
-            : "https://zalmedor.com/api/edgeos/updates";
+    private const string Feed = "https://zalmedor.com/api/edgeos/updates";
 
     public void Start() => _timer = new System.Threading.Timer(_ => _ = Check(), null, TimeSpan.FromSeconds(30), TimeSpan.FromHours(6));
 

@@ -9,12 +9,11 @@ namespace NAudio.CoreAudioApi
 {
     public enum DataFlow { Render, Capture, All }
 
-    public enum Role { Console, Multimedia, Communications }
+    public enum Role { Multimedia }
 
-    [Flags]
-    public enum DeviceState { Active = 1, Disabled = 2, NotPresent = 4, Unplugged = 8, All = 15 }
+    public enum DeviceState { Active = 1 }
 
-    public enum AudioSessionState { AudioSessionStateInactive, AudioSessionStateActive, AudioSessionStateExpired }
+    public enum AudioSessionState { AudioSessionStateActive, AudioSessionStateExpired }
 
     /// <summary>What the stand-in's endpoints and sessions hold; shared by every enumerator, as Windows is.</summary>
     internal sealed class Level
@@ -52,7 +51,7 @@ namespace NAudio.CoreAudioApi
         }
     }
 
-    public class MMDeviceEnumerator : IDisposable
+    public class MMDeviceEnumerator
     {
         public MMDeviceCollection EnumerateAudioEndPoints(DataFlow dataFlow, DeviceState dwStateMask) =>
             new(AudioWorld.Endpoints.Where(e => (dwStateMask & DeviceState.Active) != 0 && (dataFlow == DataFlow.All || e.Flow == dataFlow))
@@ -60,16 +59,12 @@ namespace NAudio.CoreAudioApi
 
         public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role) =>
             new(AudioWorld.Endpoints.First(e => e.Flow == dataFlow));
-
-        public void Dispose() { }
     }
 
     public class MMDeviceCollection : IEnumerable<MMDevice>
     {
         private readonly List<MMDevice> _devices;
         internal MMDeviceCollection(List<MMDevice> devices) { _devices = devices; }
-        public int Count => _devices.Count;
-        public MMDevice this[int index] => _devices[index];
         public IEnumerator<MMDevice> GetEnumerator() => _devices.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -89,7 +84,7 @@ namespace NAudio.CoreAudioApi
 
     /// <summary>What a device's and an app's volume have alike here: a level 0–1 (Windows refuses
     /// any other) and a mute.</summary>
-    public abstract class LevelControl : IDisposable
+    public abstract class LevelControl
     {
         private protected readonly Level L;
         private protected LevelControl(Level l) { L = l; }
@@ -99,7 +94,6 @@ namespace NAudio.CoreAudioApi
             set => L.Volume = value is >= 0f and <= 1f ? value : throw new ArgumentOutOfRangeException(nameof(value));
         }
         public bool Mute { get => L.Mute; set => L.Mute = value; }
-        public void Dispose() { }
     }
 
     public class AudioEndpointVolume : LevelControl
@@ -115,13 +109,12 @@ namespace NAudio.CoreAudioApi
         public float MasterPeakValue => _l.Peak;
     }
 
-    public class AudioSessionManager : IDisposable
+    public class AudioSessionManager
     {
         private readonly AudioWorld.Endpoint _e;
         internal AudioSessionManager(AudioWorld.Endpoint e) { _e = e; Sessions = new(_e); }
         public SessionCollection Sessions { get; private set; }
         public void RefreshSessions() => Sessions = new(_e);
-        public void Dispose() { }
     }
 
     public class SessionCollection

@@ -3,15 +3,14 @@
 // refused) or "off" (allowed, but location is turned off on this machine). Unset is "off".
 namespace Windows.Devices.Geolocation
 {
-    public enum GeolocationAccessStatus { Unspecified, Allowed, Denied }
+    public enum GeolocationAccessStatus { Allowed, Denied }
 
-    public enum PositionStatus { Ready, Initializing, NoData, Disabled, NotInitialized, NotAvailable }
+    public enum PositionStatus { Ready, Disabled }
 
     public struct BasicGeoposition
     {
         public double Latitude;
         public double Longitude;
-        public double Altitude;
     }
 
     public sealed class Geopoint

@@ -151,7 +151,6 @@ namespace Windows.Media.Control
 
     public sealed class GlobalSystemMediaTransportControlsSessionTimelineProperties
     {
-        public TimeSpan StartTime { get; internal set; }
         public TimeSpan EndTime { get; internal set; }
         public TimeSpan Position { get; internal set; }
         public DateTimeOffset LastUpdatedTime { get; internal set; }

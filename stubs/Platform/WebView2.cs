@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.Web.WebView2 (the Edge WebView2 control), which needs Windows and its
-// browser runtime. A plain control that draws the address it was sent to; navigation sets Source
-// and raises SourceChanged; scripts are kept and removable; nothing is rendered or run.
+// browser runtime. A plain control that draws the address it was sent to; navigation sets the
+// core's Source and raises SourceChanged; nothing is rendered or run.
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -9,19 +9,11 @@ namespace Microsoft.Web.WebView2.Core
 {
     public sealed class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; } = "";
-
-        public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null,
-            string? userDataFolder = null, CoreWebView2EnvironmentOptions? options = null)
+        public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder, string userDataFolder)
         {
-            if (userDataFolder != null) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder ?? "" });
+            Directory.CreateDirectory(userDataFolder);
+            return Task.FromResult(new CoreWebView2Environment());
         }
-    }
-
-    public sealed class CoreWebView2EnvironmentOptions
-    {
-        public string? AdditionalBrowserArguments { get; set; }
     }
 
     public sealed class CoreWebView2Settings
@@ -47,10 +39,7 @@ namespace Microsoft.Web.WebView2.Core
         public bool Handled { get; set; }
     }
 
-    public sealed class CoreWebView2SourceChangedEventArgs : EventArgs
-    {
-        public bool IsNewDocument { get; internal set; }
-    }
+    public sealed class CoreWebView2SourceChangedEventArgs : EventArgs { }
 
     public sealed class CoreWebView2
     {
@@ -59,13 +48,8 @@ namespace Microsoft.Web.WebView2.Core
         private readonly List<string> _history = new();
         private int _at = -1, _nextScript;
 
-        internal CoreWebView2(Control view, CoreWebView2Environment env)
-        {
-            _view = view;
-            Environment = env;
-        }
+        internal CoreWebView2(Control view) { _view = view; }
 
-        public CoreWebView2Environment Environment { get; }
         public CoreWebView2Settings Settings { get; } = new();
         public string Source => _at >= 0 ? _history[_at] : "about:blank";
         public bool IsMuted { get; set; }
@@ -75,8 +59,6 @@ namespace Microsoft.Web.WebView2.Core
         public bool CanGoForward => _at < _history.Count - 1;
         /// <summary>The stand-in runs no browser process; this process stands for it.</summary>
         public uint BrowserProcessId => (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
-        /// <summary>The scripts added and not removed, for whoever looks.</summary>
-        public IReadOnlyCollection<string> Scripts => _scripts.Values;
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
@@ -91,11 +73,11 @@ namespace Microsoft.Web.WebView2.Core
             _history.RemoveRange(_at + 1, _history.Count - _at - 1);
             _history.Add(uri);
             _at = _history.Count - 1;
-            Changed(true);
+            Changed();
         }
 
-        public void GoBack() { if (CanGoBack) { _at--; Changed(false); } }
-        public void GoForward() { if (CanGoForward) { _at++; Changed(false); } }
+        public void GoBack() { if (CanGoBack) { _at--; Changed(); } }
+        public void GoForward() { if (CanGoForward) { _at++; Changed(); } }
         public void Reload() => _view.Invalidate();
 
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
@@ -113,13 +95,9 @@ namespace Microsoft.Web.WebView2.Core
         public Task<bool> TrySuspendAsync() { IsSuspended = true; return Task.FromResult(true); }
         public void Resume() => IsSuspended = false;
 
-        /// <summary>A page opening a window, as a page would ask for it.</summary>
-        public void RequestNewWindow(string uri) =>
-            NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs(uri));
-
-        private void Changed(bool isNew)
+        private void Changed()
         {
-            SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs { IsNewDocument = isNew });
+            SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs());
             _view.Invalidate();
         }
     }
@@ -145,23 +123,11 @@ namespace Microsoft.Web.WebView2.WinForms
             set { _background = value; BackColor = value; Invalidate(); }
         }
 
-        public Uri? Source
-        {
-            get => CoreWebView2 == null ? null : new Uri(CoreWebView2.Source);
-            set { if (value != null) CoreWebView2?.Navigate(value.ToString()); }
-        }
-
-        public event EventHandler<CoreWebView2SourceChangedEventArgs>? SourceChanged;
-
         // Like the real control, the core comes later on the UI thread, never within the call.
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
             await Task.Yield();
-            if (CoreWebView2 == null)
-            {
-                CoreWebView2 = new CoreWebView2(this, environment ?? new CoreWebView2Environment());
-                CoreWebView2.SourceChanged += (_, e) => SourceChanged?.Invoke(this, e);
-            }
+            CoreWebView2 ??= new CoreWebView2(this);
         }
 
         protected override void OnPaint(PaintEventArgs e)

@@ -13,10 +13,11 @@ namespace EdgeOS.Services;
 
 internal static class Twitch
 {
-    private sealed record User(string Id, string Login, string Name);
+    // Tier is the user's subscription to the channel (1, 2 or 3; 0 for none).
+    private sealed record User(string Id, string Login, string Name, bool Follows = false, int Tier = 0);
 
     private static readonly User Me = new("141981764", "edgestreamer", "EdgeStreamer");
-    private static readonly User[] Users = { Me, new("2001", "friendlyraider", "FriendlyRaider"), new("2002", "coolcaster", "CoolCaster") };
+    private static readonly User[] Users = { Me, new("2001", "friendlyraider", "FriendlyRaider", true, 1), new("2002", "coolcaster", "CoolCaster", true, 3), new("2003", "quietviewer", "QuietViewer", true) };
     private static readonly (string Id, string Name)[] Games = { ("509658", "Just Chatting"), ("27471", "Minecraft"), ("21779", "League of Legends"), ("516575", "VALORANT") };
 
     private static readonly object Gate = new();
@@ -35,7 +36,6 @@ internal static class Twitch
     private static DateTimeOffset _nextAd = DateTimeOffset.UtcNow.AddMinutes(40);
     private static string? _raidTo;
     private static readonly List<JsonObject> Messages = new();
-    private static readonly HashSet<string> Banned = new();
 
     private sealed class Session
     {
@@ -161,11 +161,14 @@ internal static class Twitch
                     Notify("channel.update", new JsonObject { ["title"] = _title, ["category_id"] = _gameId, ["category_name"] = Game(_gameId) });
                     return Results.NoContent();
                 case ("GET", "channels/followers"):
-                    return Results.Json(new JsonObject { ["total"] = 1284, ["data"] = new JsonArray() });
+                    return Results.Json(Counted(Users.Where(u => u.Follows), Q("first")));
                 case ("GET", "subscriptions"):
-                    return Results.Json(new JsonObject { ["total"] = 57, ["points"] = 61, ["data"] = new JsonArray() });
+                    var subs = Counted(Users.Where(u => u.Tier > 0), Q("first"));
+                    subs["points"] = Users.Sum(u => u.Tier == 3 ? 6 : u.Tier);
+                    return Results.Json(subs);
                 case ("GET", "chat/chatters"):
-                    return Results.Json(new JsonObject { ["total"] = 23, ["data"] = new JsonArray() });
+                    // In chat: the broadcaster and everyone whose messages are still there.
+                    return Results.Json(Counted(Users.Where(u => u == Me || Messages.Any(m => (string?)m["user"] == u.Id)), Q("first")));
                 case ("GET", "channels/ads"):
                     return Results.Json(Data(new JsonObject
                     {
@@ -206,7 +209,7 @@ internal static class Twitch
                     return Results.Json(Data(new JsonObject
                     {
                         ["set_id"] = set,
-                        ["versions"] = new JsonArray(new JsonObject { ["id"] = "1", ["image_url_1x"] = $"{req.Scheme}://{req.Host}/twitch/badges/{set}.png" }),
+                        ["versions"] = new JsonArray(new JsonObject { ["id"] = "1" }),
                     }));
                 case ("POST", "chat/messages"):
                     var text = body?["message"]?.GetValue<string>() ?? "";
@@ -230,7 +233,6 @@ internal static class Twitch
                 case ("POST", "moderation/bans"):
                     var target = body?["data"]?["user_id"]?.GetValue<string>() ?? "";
                     if (!Users.Any(u => u.Id == target && u != Me)) return Error(400, "The user was not found.");
-                    Banned.Add(target);
                     Messages.RemoveAll(m => (string?)m["user"] == target);
                     Notify("channel.chat.clear_user_messages", new JsonObject { ["target_user_id"] = target });
                     return Results.Json(Data(new JsonObject { ["user_id"] = target, ["end_time"] = body!["data"]!["duration"] is { } d ? DateTimeOffset.UtcNow.AddSeconds(d.GetValue<int>()).ToString("o") : null }));
@@ -271,6 +273,18 @@ internal static class Twitch
                     return Results.Json(Data(sub.DeepClone()), statusCode: 202);
             }
         return Error(404, $"{method} {path} is not part of this stand-in.");
+    }
+
+    /// <summary>A list Twitch counts: its total, and its first entries.</summary>
+    private static JsonObject Counted(IEnumerable<User> users, string first)
+    {
+        var all = users.ToList();
+        return new JsonObject
+        {
+            ["total"] = all.Count,
+            ["data"] = new JsonArray(all.Take(int.TryParse(first, out var n) ? n : 20)
+                .Select(u => (JsonNode)new JsonObject { ["user_id"] = u.Id, ["user_login"] = u.Login, ["user_name"] = u.Name }).ToArray()),
+        };
     }
 
     private static JsonNode Category((string Id, string Name) g) =>

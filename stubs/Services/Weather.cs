@@ -58,7 +58,6 @@ internal static class Weather
     private static JsonObject Answer(Place p) => new()
     {
         ["lat"] = p.Lat.ToString(Inv), ["lon"] = p.Lon.ToString(Inv), ["name"] = p.Name,
-        ["display_name"] = $"{p.Name}, {p.State}, {p.Country}",
         ["address"] = new JsonObject { ["city"] = p.Name, ["state"] = p.State, ["country"] = p.Country, ["country_code"] = p.Code },
     };
 
@@ -74,7 +73,7 @@ internal static class Weather
         var steps = new JsonArray();
         for (var t = run; t <= run.AddDays(9); t = t.AddHours(t < run.AddHours(48) ? 1 : 6))
         {
-            var (temp, wind, dir, hum, cloud, rain) = At(lat, lon, t);
+            var (temp, wind, dir, hum, _, _) = At(lat, lon, t);
             var data = new JsonObject
             {
                 ["instant"] = new JsonObject
@@ -82,7 +81,7 @@ internal static class Weather
                     ["details"] = new JsonObject
                     {
                         ["air_temperature"] = temp, ["wind_speed"] = wind, ["wind_from_direction"] = dir,
-                        ["relative_humidity"] = hum, ["cloud_area_fraction"] = cloud,
+                        ["relative_humidity"] = hum,
                     },
                 },
             };
@@ -93,15 +92,9 @@ internal static class Weather
         }
         return new JsonObject
         {
-            ["type"] = "Feature",
-            ["geometry"] = new JsonObject { ["type"] = "Point", ["coordinates"] = new JsonArray(lon, lat, 0) },
             ["properties"] = new JsonObject
             {
-                ["meta"] = new JsonObject
-                {
-                    ["updated_at"] = run.ToString("yyyy-MM-ddTHH:mm:ssZ", Inv),
-                    ["units"] = new JsonObject { ["air_temperature"] = "celsius", ["precipitation_amount"] = "mm", ["wind_speed"] = "m/s" },
-                },
+                ["meta"] = new JsonObject { ["updated_at"] = run.ToString("yyyy-MM-ddTHH:mm:ssZ", Inv) },
                 ["timeseries"] = steps,
             },
         };

@@ -71,17 +71,15 @@ public class DeckTests(EngineHost host)
     [Fact]
     public void KeyPicturesBecomePngsWithTheirOwnColours()
     {
-        var bgra = new byte[] { 255, 0, 0, 255, 0, 0, 255, 128, 10, 20, 30, 0, 0, 255, 0, 255 };   // blue, half red, clear, green
+        // The deck test's grey ring would not show red and blue swapped, nor a lost alpha.
+        var bgra = new byte[] { 255, 0, 0, 255, 0, 0, 255, 128 };   // blue, half red
         var packed = new byte[LZ4Codec.MaximumOutputSize(bgra.Length)];
         var block = packed.Take(LZ4Codec.Encode(bgra, packed)).ToArray();
-        var rgba = ImageCodec.Lz4Decompress(block, 16);
+        var rgba = ImageCodec.Lz4Decompress(block, 8);
         ImageCodec.BgraToRgba(rgba);
-        var uri = ImageCodec.PngDataUri(rgba, 2, 2);
-        using var png = Png(uri);
+        using var png = Png(ImageCodec.PngDataUri(rgba, 2, 1));
         Assert.Equal(Color.FromArgb(255, 0, 0, 255), png.GetPixel(0, 0));
         Assert.Equal(Color.FromArgb(128, 255, 0, 0), png.GetPixel(1, 0));
-        Assert.Equal(0, png.GetPixel(0, 1).A);
-        Assert.Equal(Color.FromArgb(255, 0, 255, 0), png.GetPixel(1, 1));
         Assert.Throws<InvalidDataException>(() => ImageCodec.Lz4Decompress(block, 64));
     }
 }

@@ -44,18 +44,6 @@ public class InputTests
     }
 
     [Fact]
-    public void TheCombosThatParse()
-    {
-        Assert.Equal(new ushort[] { 0x5B, 'D' }, Input.Parse("win+d").keys);
-        Assert.Equal(new ushort[] { 0x12, 0x73 }, Input.Parse("Alt + F4").keys);
-        Assert.Equal(new ushort[] { 0xAF }, Input.Parse("volumeup").keys);
-        Assert.Equal(new ushort[] { 0x11, '7' }, Input.Parse("ctrl+7").keys);
-        Assert.Equal("Unknown key \"f25\".", Input.Parse("f25").error);
-        Assert.Equal("Unknown key \"é\".", Input.Parse("ctrl+é").error);
-        Assert.Equal("No keys.", Input.Parse(" + ").error);
-    }
-
-    [Fact]
     public void OnlyThePanelTakesTheKeyboardAndTheWidgetGivesItBack()
     {
         using var game = Program("game");

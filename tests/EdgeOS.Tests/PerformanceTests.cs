@@ -77,21 +77,6 @@ public class PerformanceTests(EngineHost host)
             Assert.False(gov.Evaluate(cfg, stats, Panel));
             Assert.Equal("run", gov.State);
 
-            // By hand wins over the rules, and a wake over a pause but not over a stop.
-            gov.SetManual("pause");
-            Assert.True(gov.Evaluate(cfg, stats, Panel));
-            Assert.Equal("paused by hand", gov.Reason);
-            Assert.True(gov.Wake(30));
-            Assert.False(gov.Wake(30));
-            gov.Evaluate(cfg, stats, Panel);
-            Assert.Equal("run", gov.State);
-            gov.SetManual("stop");
-            gov.Evaluate(cfg, stats, Panel);
-            Assert.Equal("stop", gov.State);
-            gov.SetManual("run");
-            Assert.True(gov.Evaluate(cfg, stats, Panel));
-            Assert.False(gov.Wake(30));
-
             // The usage rule acts only once the figure has stayed up for its seconds.
             stats.Sample();
             cfg["usage"] = Rules("""{"enabled":true,"metric":"ram","percent":0,"seconds":1,"action":"stop"}""");

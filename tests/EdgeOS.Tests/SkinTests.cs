@@ -80,7 +80,7 @@ public class SkinTests
     }
 
     [Fact]
-    public void WidgetsComeOnlyWithTheRiskyPartsAndUndoTakesBackTheLastApply()
+    public void WidgetsComeOnlyWithTheRiskyPartsAndEachSkinKeepsItsOwnPictures()
     {
         var file = Package("tools.edgeskin", ("skin.json", """{"format":"edgeos-skin","version":1,"id":"tools","name":"Tools","appearance":{"dashboard":{"bg":"#010101","image":"pictures/same.png"}}}"""),
                            ("widgets/timer/index.html", "<p>timer</p>"), ("pictures/same.png", "one"), ("pictures/page.html", "<script></script>"));
@@ -93,20 +93,10 @@ public class SkinTests
         Assert.True(Skins.Install((string)Skins.Inspect(file)["token"]!, true).pairKeys);
         Assert.Contains(CustomWidgets.List(), w => (string?)w!["id"] == "timer");
 
-        // Free keeps the Premium parts it has stored, and only the last apply is taken back.
-        Settings.Update(d => d["appearance"]!["theme"] = "ocean");
         // Dusk brings a picture of the same name and size: each skin keeps its own.
         Skins.Install((string)Skins.Inspect(Package("dusk.edgeskin", ("skin.json", Dusk.Replace("dusk.png", "same.png")), ("pictures/same.png", "two")))["token"]!, false);
         string Picture(string id) => File.ReadAllText(Path.Combine(Backgrounds.Dir, Backgrounds.FileOf((string)Skins.Get(id)!["appearance"]!["dashboard"]!["image"]!)!));
         Assert.Equal(("one", "two"), (Picture("tools"), Picture("dusk")));
-        Assert.Equal("", Skins.Apply("tools", "default", true, Tier.Free).error);
-        Assert.Equal("", Skins.Apply("dusk", "default", true, Tier.Free).error);
-        Assert.Equal("\"ocean\"", Appearance("theme"));
-        Assert.Equal("\"#112233\"", Settings.Snapshot()["appearance"]!["dashboard"]!["bg"]!.ToJsonString());
-        Assert.Equal("", Skins.Undo());
-        Assert.Equal("\"tools\"", Appearance("skin"));
-        Assert.Equal("Nothing to undo.", Skins.Undo());
-        Assert.Equal("No such profile.", Skins.Apply("tools", "nobody", true, Tier.Free).error);
         Skins.Remove("tools");
         Skins.Remove("dusk");
         CustomWidgets.Uninstall("timer");

@@ -3,22 +3,18 @@ using static EdgeOS.Tests.PanelTests;
 
 namespace EdgeOS.Tests;
 
-/// <summary>Twitch and the licence service, on their stand-ins.</summary>
+/// <summary>Twitch on its stand-in, and a licence key refused.</summary>
 [Collection("engine")]
 public class TwitchTests
 {
     [Fact]
-    public void TheLicenceServiceRefusesAndTheLicenceStaysFree()
+    public void AKeyIsRefusedAndTheLicenceStaysFree()
     {
-        var answer = LicenseServer.Call("activate", "EDGEOS-anything").Result;
-        Assert.True(answer.Reached);
-        Assert.False(answer.Ok);
-        Assert.Equal("invalid", answer.Error);
-
         using var app = Surface.Connect("app");
-        var off = app.Request("SET_LICENSE", new JsonObject { ["key"] = "" });
-        Assert.Equal("free", (string?)off["license"]!["tier"]);
-        Assert.Equal("Streaming widgets are part of EdgeOS Premium.", (string?)app.Request("TWITCH_STATE")["message"]);
+        var refused = app.Request("SET_LICENSE", new JsonObject { ["key"] = "EDGEOS-anything" });
+        Assert.False((bool)refused["ok"]!);
+        Assert.Equal("free", (string?)refused["license"]!["tier"]);
+        Assert.Equal("free", (string?)app.Request("SET_LICENSE", new JsonObject { ["key"] = "" })["license"]!["tier"]);
     }
 
     [Fact]
@@ -38,7 +34,7 @@ public class TwitchTests
         Assert.Equal("edgestreamer", (string?)Now()["user"]!["login"]);
 
         twitch.Lease();
-        Wait(() => (bool)Now()["live"]! && (long)Now()["followers"]! == 1284, 15000);
+        Wait(() => (bool)Now()["live"]! && (long)Now()["followers"]! == 3, 15000);
         Assert.Equal("Title changed.", twitch.Action(new JsonObject { ["op"] = "title", ["text"] = "Panel night" }).Result.error);
         Wait(() => (string?)Now()["title"] == "Panel night", 15000);
         Assert.Equal("That category was not found.", twitch.Action(new JsonObject { ["op"] = "game", ["game"] = "Nope Game" }).Result.error);

@@ -87,9 +87,6 @@ public class WidgetTests
         var text = Path.Combine(TestEnv.Home, "notes.txt");
         File.WriteAllText(text, "just words");
         Assert.StartsWith("That is not an EdgeOS layout file.", Assert.Throws<InvalidDataException>(() => LayoutShare.Read(text)).Message);
-        File.WriteAllText(text, """{"format":"edgeos-layout","version":2,"data":{}}""");
-        Assert.Equal("That layout was made by a newer EdgeOS. Update EdgeOS to open it.",
-            Assert.Throws<InvalidDataException>(() => LayoutShare.Read(text)).Message);
     }
 
     [Fact]
