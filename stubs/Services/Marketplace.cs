@@ -1,6 +1,6 @@
 // Stand-in for the widget marketplace: its catalog lists the widget packages in the marketplace
-// folder beside this program (name and description from each one's manifest.json), and each
-// package is zipped from its folder when it is asked for.
+// folder beside this program (name and description from each one's manifest.json) at https
+// addresses, as the real one does, and each package is zipped from its folder when it is asked for.
 using System.IO.Compression;
 using System.Text.Json.Nodes;
 
@@ -9,10 +9,11 @@ namespace EdgeOS.Services;
 internal static class Marketplace
 {
     private static readonly string Root = Path.Combine(AppContext.BaseDirectory, "marketplace");
+    public static int HttpsPort;
 
     public static void Map(WebApplication app)
     {
-        app.MapGet("/marketplace", (HttpRequest req) =>
+        app.MapGet("/marketplace", () =>
         {
             var widgets = new JsonArray();
             foreach (var dir in Directory.GetDirectories(Root).Order())
@@ -24,7 +25,7 @@ internal static class Marketplace
                     ["id"] = id,
                     ["name"] = manifest["name"]?.GetValue<string>() ?? id,
                     ["description"] = manifest["description"]?.GetValue<string>() ?? "",
-                    ["url"] = $"{req.Scheme}://{req.Host}/marketplace/packages/{id}.zip",
+                    ["url"] = $"https://127.0.0.1:{HttpsPort}/marketplace/packages/{id}.zip",
                 });
             }
             return Results.Text(new JsonObject { ["widgets"] = widgets }.ToJsonString(), "application/json");

@@ -40,6 +40,24 @@ public class WidgetTests
     }
 
     [Fact]
+    public void BehindTheLicenceAMarketplaceWidgetIsDownloadedOverHttpsAndInstalled()
+    {
+        var catalog = JsonNode.Parse(CustomWidgets.FetchCatalog().Result)!["widgets"]!.AsArray();
+        var url = (string)catalog.Single(w => (string?)w!["id"] == "countdown")!["url"]!;
+        Assert.StartsWith("https://", url);
+        Assert.Equal((true, ""), CustomWidgets.InstallFromUrl(url).Result);
+        try
+        {
+            using var app = Surface.Connect("app");
+            var listed = app.Next("HELLO")["customWidgets"]!.AsArray().Single(w => (string?)w!["id"] == "countdown")!;
+            Assert.Equal("Countdown", (string?)listed["name"]);
+            using var http = new HttpClient();
+            Assert.Contains("<title>Countdown</title>", http.GetStringAsync((string)listed["url"]!).Result);
+        }
+        finally { CustomWidgets.Uninstall("countdown"); }
+    }
+
+    [Fact]
     public void PackagesNeedAPageStayInTheirFolderAndReplaceTheirOldSelves()
     {
         Assert.Equal("That package has no page to show (index.html is missing).",
