@@ -42,7 +42,7 @@ public class TwitchTests
         Wait(() => PerformanceTests.EngineLog().Contains("EventSub listening for 21 of 21"), 15000);
         Assert.True(twitch.Action(new JsonObject { ["op"] = "say", ["text"] = "hello chat" }).Result.ok);
         Wait(() => { lock (sent) return sent.Any(m => (string?)m["type"] == "TWITCH_CHAT" && (string?)m["msg"]!["frags"]![0]!["t"] == "hello chat"); });
-        Assert.Equal("Who? That user was not found.", twitch.Action(new JsonObject { ["op"] = "ban" }).Result.error);
+        Assert.Equal("Who? That user was not found.", twitch.Action(new JsonObject { ["op"] = "ban", ["login"] = "nobody123" }).Result.error);
 
         twitch.SignOut().Wait();
         Assert.Equal("signedOut", (string?)Now()["status"]);
