@@ -104,11 +104,12 @@ internal static class Skins
         {
             var name = e.Name;
             var to = Path.Combine(Backgrounds.Dir, name);
-            var bytes = new MemoryStream();
-            using (var src = e.Open()) src.CopyTo(bytes);
+            var read = new MemoryStream();
+            using (var src = e.Open()) src.CopyTo(read);
+            var bytes = read.ToArray();
             // Another skin's picture of the same name stays; this one is kept beside it.
-            if (File.Exists(to) && !File.ReadAllBytes(to).SequenceEqual(bytes.ToArray())) to = Path.Combine(Backgrounds.Dir, name = id + "-" + name);
-            File.WriteAllBytes(to, bytes.ToArray());
+            if (File.Exists(to) && !File.ReadAllBytes(to).SequenceEqual(bytes)) to = Path.Combine(Backgrounds.Dir, name = id + "-" + name);
+            File.WriteAllBytes(to, bytes);
             moved["pictures/" + e.Name] = "/backgrounds/" + Uri.EscapeDataString(name);
         }
         Rewrite(skin, s => moved.TryGetValue(s, out var url) ? url : null);
@@ -243,9 +244,12 @@ internal static class Skins
             foreach (var p in pictures) zip.CreateEntryFromFile(Path.Combine(Backgrounds.Dir, p), "pictures/" + p);
             // The custom widgets the layouts show travel too, where Install looks for them.
             foreach (var wid in CustomTiles(skin["layouts"]).Distinct().Where(w => w == CustomWidgets.Slug(w)))
-                if (Directory.Exists(Path.Combine(CustomWidgets.Dir, wid)))
-                    foreach (var f in Directory.GetFiles(Path.Combine(CustomWidgets.Dir, wid), "*", SearchOption.AllDirectories))
-                        zip.CreateEntryFromFile(f, $"widgets/{wid}/" + f.Substring(Path.Combine(CustomWidgets.Dir, wid).Length + 1).Replace('\\', '/'));
+            {
+                var dir = Path.Combine(CustomWidgets.Dir, wid);
+                if (!Directory.Exists(dir)) continue;
+                foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+                    zip.CreateEntryFromFile(f, $"widgets/{wid}/" + f.Substring(dir.Length + 1).Replace('\\', '/'));
+            }
         }
         File.Move(path + ".part", path, overwrite: true);
         return new JsonObject

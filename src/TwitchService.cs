@@ -1254,7 +1254,7 @@ internal sealed class TwitchService
                 // 200 does not mean sent: Twitch reports the drop in the body.
                 bool dropped = First(b2)?["is_sent"]?.GetValue<bool>() == false;
                 if (dropped)
-                    return (false, b2!["data"]![0]!["drop_reason"]?["message"]?.GetValue<string>()
+                    return (false, First(b2)!["drop_reason"]?["message"]?.GetValue<string>()
                         ?? "Twitch did not send it.", null);
                 return Outcome((s, b2), "Sent.");
             }
