@@ -155,6 +155,7 @@ internal sealed class Engine
         _pc.Stop();
         _decks.Stop();
         Updates.Stop();
+        _twitch.Stop();
         _weather.Stop();
         _server?.Stop();
         EdgeTaskbar.Restore();
@@ -1018,6 +1019,9 @@ internal sealed class Engine
                         }
                         case "launch":
                         {
+                            // Runs a program with arguments, so only EdgeOS's own pages may ask:
+                            // custom widgets and web wallpapers are served from another origin.
+                            if (!conn.OwnPage) { Result(false, "Only EdgeOS's own pages can start programs."); break; }
                             var path = msg["path"]?.GetValue<string>() ?? "";
                             var ok = System.IO.File.Exists(path);
                             if (ok) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path,
@@ -1044,7 +1048,8 @@ internal sealed class Engine
                             break;
                         case "shell":
                         {
-                            // Shell tile: runs a program or opens a document.
+                            // Shell tile: runs a program or opens a document, for EdgeOS's own pages only.
+                            if (!conn.OwnPage) { Result(false, "Only EdgeOS's own pages can start programs."); break; }
                             var path = (msg["path"]?.GetValue<string>() ?? "").Trim();
                             if (path.Length == 0) { Result(false, "Nothing to open."); break; }
                             try

@@ -73,6 +73,15 @@ public class HostTests
         var before = StandInLog().Length;
         Assert.True((bool)app.Command("icue.revealWidget")["ok"]!);
         Wait(() => StandInLog().Substring(before).Contains("explorer.exe /select," + Path.Combine(AppContext.BaseDirectory, "edgeos.icuewidget")));
+
+        // A shell tile runs a program for EdgeOS's own pages; a custom widget, served from another
+        // origin, can neither run nor launch one.
+        Assert.True((bool)app.Command("shell", new JsonObject { ["path"] = "shutdown.exe", ["args"] = "/s /t 0" })["ok"]!);
+        Wait(() => StandInLog().Substring(before).Contains("shutdown.exe /s /t 0"));
+        using var widget = Surface.Connect("widget", "http://localhost:57140");
+        foreach (var cmd in new[] { "shell", "launch" })
+            Assert.Equal("Only EdgeOS's own pages can start programs.", (string?)widget.Command(cmd,
+                new JsonObject { ["path"] = Path.Combine(TestEnv.Root, "stubs", "bin", "record"), ["args"] = "from a widget" })["message"]);
     }
 
     [Fact]
