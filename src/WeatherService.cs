@@ -601,7 +601,7 @@ sealed class WeatherService
             // place's own day bands.
             v["fetchedAt"] = e.FetchedAt.ToUnixTimeMilliseconds();
             v["updatedAt"] = e.Updated.ToUnixTimeMilliseconds();
-            Fill(v, e, key == "auto");
+            Fill(v, e, (bool)v["auto"]!);   // key is the place's own by now
             return v;
         }
     }

@@ -46,10 +46,7 @@ public class MediaWeatherTests
         Assert.Equal(25, w["hours"]!.AsArray().Count);
 
         // The same answer, as the stand-in gives it.
-        string raw;
-        using (var http = new HttpClient()) raw = http.GetStringAsync(EngineHost.Services + "weather/compact?lat=69.65&lon=18.96").Result;
-        var steps = JsonNode.Parse(raw)!["properties"]!["timeseries"]!.AsArray()
-            .Select(s => (t: DateTimeOffset.Parse((string)s!["time"]!).ToUnixTimeSeconds(), d: s["data"]!["instant"]!["details"]!)).ToList();
+        var steps = Steps("lat=69.65&lon=18.96");
         var now = steps.Single(s => s.t * 1000 == (long)w["now"]!["t"]!).d;
         double temp = (double)now["air_temperature"]!, kmh = (double)now["wind_speed"]! * 3.6, rh = (double)now["relative_humidity"]!;
         var feels = temp <= 10 && kmh > 4.8 ? 13.12 + 0.6215 * temp - 11.37 * Math.Pow(kmh, 0.16) + 0.3965 * temp * Math.Pow(kmh, 0.16)
@@ -57,7 +54,19 @@ public class MediaWeatherTests
         Assert.Equal(Math.Round(feels, 1), (double)w["now"]!["feels"]!, 1);
 
         // A whole day's band is that local day's highest and lowest step (this host keeps UTC).
-        var day = w["days"]![1]!;
+        AssertDayBand(steps, w["days"]![1]!);
+    }
+
+    /// <summary>The forecast's steps, as the stand-in gives them.</summary>
+    private static List<(long t, JsonNode d)> Steps(string query)
+    {
+        using var http = new HttpClient();
+        return JsonNode.Parse(http.GetStringAsync(EngineHost.Services + "weather/compact?" + query).Result)!["properties"]!["timeseries"]!.AsArray()
+            .Select(s => (t: DateTimeOffset.Parse((string)s!["time"]!).ToUnixTimeSeconds(), d: s["data"]!["instant"]!["details"]!)).ToList();
+    }
+
+    private static void AssertDayBand(List<(long t, JsonNode d)> steps, JsonNode day)
+    {
         var of = steps.Where(s => DateTimeOffset.FromUnixTimeSeconds(s.t).ToString("yyyy-MM-dd") == (string?)day["d"])
             .Select(s => (double)s.d["air_temperature"]!).ToList();
         Assert.Equal(of.Max(), (double)day["hi"]!, 1);
@@ -77,7 +86,7 @@ public class MediaWeatherTests
     [Fact]
     public void AutoFollowsThePcsLocationUnlessItIsDenied()
     {
-        foreach (var (location, status, place) in new[] { ("59.91,10.75", "ok", "Oslo"), ("denied", "denied", null) })
+        foreach (var (location, status, place) in new[] { ("35.68,139.76", "ok", "Tokyo"), ("denied", "denied", null) })
         {
             Environment.SetEnvironmentVariable("EDGEOS_LOCATION", location);
             var weather = new WeatherService();
@@ -91,6 +100,8 @@ public class MediaWeatherTests
             Assert.True(got.Task.Wait(20000), "No answer came for " + location);
             Assert.Equal(status, (string?)got.Task.Result["status"]);
             Assert.Equal(place, (string?)got.Task.Result["place"]);
+            // The PC's own place has its days in the PC's zone, however far its longitude is from it.
+            if (place != null) AssertDayBand(Steps("lat=35.68&lon=139.76"), got.Task.Result["days"]![1]!);
         }
         Environment.SetEnvironmentVariable("EDGEOS_LOCATION", null);
     }
