@@ -177,6 +177,7 @@ internal sealed class VirtualDeck
             catch { try { candidate.Dispose(); } catch { } }
         }
         if (ws == null) throw new Exception("Stream Deck not reachable (is it running?)");
+        using var owned = ws;   // however the session ends, its socket goes with it
         _ws = ws;
 
         // The secret key persists across runs, so the public key in the hello stays the same from
@@ -240,7 +241,8 @@ internal sealed class VirtualDeck
 
         while (!ct.IsCancellationRequested)
         {
-            var frame = await Receive(ws, ct);
+            var frame = await (_pending ?? Receive(ws, ct));
+            _pending = null;
             if (frame == null) break;
             var plain = NaclBox.Open(frame, _key);
             if (plain == null) { Log.Write("VSD2 decrypt failed"); continue; }
@@ -470,12 +472,15 @@ internal sealed class VirtualDeck
 
     private async Task<List<Dev>> ReadDeviceList(ClientWebSocket ws, System.Threading.CancellationToken ct)
     {
-        using var timed = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
-        // Caps the wait for the device list at 3 seconds on top of the session token.
-        timed.CancelAfter(3000);
-        while (!timed.IsCancellationRequested)
+        // Caps the wait for the device list at 3 seconds on top of the session token. Cancelling a
+        // receive would abort the socket, so one still pending then is left to the session loop.
+        var deadline = Task.Delay(3000, ct);
+        while (!ct.IsCancellationRequested)
         {
-            var frame = await Receive(ws, timed.Token);
+            var next = _pending = Receive(ws, ct);
+            if (await Task.WhenAny(next, deadline) == deadline) break;
+            _pending = null;
+            var frame = await next;
             if (frame == null) break;
             var plain = NaclBox.Open(frame, _key);
             if (plain == null) continue;
@@ -546,6 +551,7 @@ internal sealed class VirtualDeck
     private volatile bool _enabled;
     private CancellationTokenSource _cts;
     private ClientWebSocket _ws;
+    private Task<byte[]> _pending;   // a receive the device-list wait gave up on, still the session's
     private byte[] _key;
     private readonly System.Threading.SemaphoreSlim _sendLock = new(1, 1);
 

@@ -70,7 +70,11 @@ internal static class StreamDeck
             else if (pairing && !Paired.ContainsKey(id))
                 await Send(1, e => e.VInt(2, 401).Str(3, "This client is not paired."));
             else if (msg.Has(100))
+            {
+                // A busy Stream Deck can be slow with its list: EDGEOS_DECK_LIST_DELAY holds it back, in ms.
+                await Task.Delay(int.TryParse(Environment.GetEnvironmentVariable("EDGEOS_DECK_LIST_DELAY"), out var ms) ? ms : 0);
                 await Send(20, l => { foreach (var d in Decks.Values) l.Msg(1, x => x.Str(1, d.Id).Str(2, d.Name)); });
+            }
             else if (msg.Has(10) || msg.Has(11))
             {
                 var open = Pb.Read(msg.Field(10) ?? msg.Field(11)!);

@@ -45,8 +45,10 @@ public class DeckTests(EngineHost host)
             Assert.Equal(new[] { "Music", "Volume Up", "Volume Down", "Discord" }, Deck()["keys"]!.AsArray().Select(k => (string?)k!["title"]));
 
             // Stream Deck going away leaves the deck on; it pairs again with the new server and
-            // shows that server's first page by itself.
-            host.StartServices();
+            // shows that server's first page by itself, even when that server is slow to list its devices.
+            Environment.SetEnvironmentVariable("EDGEOS_DECK_LIST_DELAY", "4000");
+            try { host.StartServices(); }
+            finally { Environment.SetEnvironmentVariable("EDGEOS_DECK_LIST_DELAY", null); }
             Assert.True((bool)Deck()["enabled"]!);
             Wait(() => (bool)Deck()["connected"]! && (int)Deck()["page"]! == 0 && Deck()["keys"]!.AsArray().Count == 8, 30000);
         }
