@@ -226,7 +226,8 @@ internal sealed class GoodbyeForm : Form
         Font = new System.Drawing.Font("Segoe UI", 10f);
 
         using (var s = typeof(GoodbyeForm).Assembly.GetManifestResourceStream("EdgeOS.mark.png"))
-            if (s != null) _mark = System.Drawing.Image.FromStream(s);
+            if (s != null)   // copied, since an image read from a stream needs that stream for its life
+                using (var read = System.Drawing.Image.FromStream(s)) _mark = new System.Drawing.Bitmap(read);
 
         _title.SetBounds(96, 30, 380, 34);
         _title.Font = new System.Drawing.Font("Segoe UI Semibold", 15f);

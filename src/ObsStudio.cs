@@ -49,10 +49,10 @@ internal static class ObsStudio
     {
         var dirs = new List<string>();
         foreach (var key in new[] { @"SOFTWARE\OBS Studio", @"SOFTWARE\WOW6432Node\OBS Studio" })
-            try { if (Registry.LocalMachine.OpenSubKey(key)?.GetValue(null) is string inst && inst.Length > 0) dirs.Add(inst); }
+            try { using var k = Registry.LocalMachine.OpenSubKey(key); if (k?.GetValue(null) is string inst && inst.Length > 0) dirs.Add(inst); }
             catch { }
         dirs.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "obs-studio"));
-        try { if (Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath") is string steam)
+        try { using var k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam"); if (k?.GetValue("SteamPath") is string steam)
                 dirs.Add(Path.Combine(steam.Replace('/', '\\'), "steamapps", "common", "OBS Studio")); }
         catch { }
         // Folders are tried in order: registry entries, Program Files, then the Steam library; the

@@ -14,6 +14,7 @@ internal static class Settings
     public const string DefaultProfileId = "default";
 
     private static readonly object Gate = new();
+    private static readonly object SaveGate = new();
     private static JsonObject _doc = new();
 
     /// Fires after every committed change. Settings may be written from the HTTP or
@@ -29,7 +30,7 @@ internal static class Settings
 
     public static string ModePolicy => Str("modePolicy", "auto");
     public static string TaskbarMode => Str("edgeTaskbar", "swipe");
-    public static bool Autostart => _doc["autostart"]?.GetValue<bool>() ?? true;
+    public static bool Autostart { get { lock (Gate) return _doc["autostart"]?.GetValue<bool>() ?? true; } }
     public static string LicenseKey => Str("licenseKey", "");
     public static string LicenseToken => Str("licenseToken", "");
     public static string ActiveProfile => Str("activeProfile", DefaultProfileId);
@@ -72,18 +73,23 @@ internal static class Settings
     public static void Save()
     {
         string json;
-        // Serialize under the lock but do the disk I/O outside it, so readers are not blocked by
-        // file writes.
-        lock (Gate) json = _doc.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
-        try
+        // One save at a time, from its snapshot to its move, so an older snapshot never lands last
+        // and two writers never share the temporary file.
+        lock (SaveGate)
         {
-            Directory.CreateDirectory(Log.DataDir);
-            // Write to a temporary file, then move it over settings.json, so a crash mid-write
-            // never leaves a truncated settings file.
-            File.WriteAllText(Path + ".tmp", json);
-            File.Move(Path + ".tmp", Path, overwrite: true);
+            // Serialize under the lock but do the disk I/O outside it, so readers are not blocked by
+            // file writes.
+            lock (Gate) json = _doc.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+            try
+            {
+                Directory.CreateDirectory(Log.DataDir);
+                // Write to a temporary file, then move it over settings.json, so a crash mid-write
+                // never leaves a truncated settings file.
+                File.WriteAllText(Path + ".tmp", json);
+                File.Move(Path + ".tmp", Path, overwrite: true);
+            }
+            catch (Exception ex) { Log.Write($"settings save failed: {ex.Message}"); }
         }
-        catch (Exception ex) { Log.Write($"settings save failed: {ex.Message}"); }
     }
 
     /// Mutate the document and persist. Callers re-read the values they use afterwards.

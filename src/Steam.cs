@@ -43,7 +43,8 @@ static class Steam
 		{
 			try
 			{
-				var path = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath") as string;
+				using var k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
+				var path = k?.GetValue("SteamPath") as string;
 				if (path is { Length: > 0 })
 				{
 					// SteamPath is stored with forward slashes; normalised so later path
@@ -61,7 +62,8 @@ static class Steam
 	{
 		try
 		{
-			if (Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess")?.GetValue("pid") is int pid && pid > 0)
+			using var k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess");
+			if (k?.GetValue("pid") is int pid && pid > 0)
 				using (var p = Process.GetProcessById(pid)) return !p.HasExited;
 		}
 		catch { }
@@ -72,7 +74,8 @@ static class Steam
 	{
 		try
 		{
-			return Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("RunningAppID") is int id ? id : 0;
+			using var k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
+			return k?.GetValue("RunningAppID") is int id ? id : 0;
 		}
 		catch { return 0; }
 	}
@@ -106,7 +109,8 @@ static class Steam
 		{
 			var users = Path.Combine(root, "userdata");
 			if (!Directory.Exists(users)) return null;
-			if (Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess")?.GetValue("ActiveUser") is int u && u > 0)
+			using var k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess");
+			if (k?.GetValue("ActiveUser") is int u && u > 0)
 			{
 				// The registry stores the account id as a signed int; the cast to uint gives the
 				// folder name for ids above int.MaxValue.

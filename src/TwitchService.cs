@@ -115,6 +115,9 @@ internal sealed class TwitchService
         _loop = new Timer(_ => Loop(), null, 1000, 1000);
     }
 
+    // At shutdown: the loop, a sign-in under way and the event socket end with the engine.
+    public void Stop() { _loop?.Dispose(); _signin?.Cancel(); _socket?.Cancel(); }
+
     // ---- state shipped to the front end -------------------------------------
 
     public JsonObject Snapshot(bool full)

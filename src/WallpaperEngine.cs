@@ -43,7 +43,8 @@ internal static class WallpaperEngine
             try
             {
                 // home library + every path listed in libraryfolders.vdf
-                var steam = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath") as string;
+                using var k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
+                var steam = k?.GetValue("SteamPath") as string;
                 if (!string.IsNullOrEmpty(steam))
                 {
                     steam = Path.GetFullPath(steam.Replace('/', Path.DirectorySeparatorChar));
@@ -144,7 +145,10 @@ internal static class WallpaperEngine
         foreach (var root in ProjectRoots())
         {
             var dir = Path.GetFullPath(Path.Combine(root, parts[0]));
-            if (!Directory.Exists(dir)) continue;
+            // A rooted id (a leading backslash, a drive) makes Combine drop the root, so the folder
+            // has to sit right under it.
+            if (!Directory.Exists(dir) || !string.Equals(Path.GetDirectoryName(dir), Path.GetFullPath(root),
+                    StringComparison.OrdinalIgnoreCase)) continue;
             var full = Path.GetFullPath(Path.Combine(dir,
                 parts[1].Replace('/', Path.DirectorySeparatorChar)));
             // The trailing separator in the prefix stops a sibling folder whose name merely starts

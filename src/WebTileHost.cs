@@ -138,11 +138,12 @@ internal sealed class WebTileHost
             // Invariant culture keeps a dot as the separator so the literal is valid JavaScript,
             // e.g. 0.35 becomes "0.35", never "0,35".
             var v = t.Volume.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
-            var old = t.VolumeScript;
             // Each push registers a new script carrying the level as a literal and only then drops
             // the previous one, so at most one version runs on later documents and none is missing
-            // in between.
-            t.VolumeScript = await core.AddScriptToExecuteOnDocumentCreatedAsync(VolumeJs.Replace("__V__", v));
+            // in between. The previous one is read after the await, as pushes can overlap across it.
+            var added = await core.AddScriptToExecuteOnDocumentCreatedAsync(VolumeJs.Replace("__V__", v));
+            var old = t.VolumeScript;
+            t.VolumeScript = added;
             if (old != null) core.RemoveScriptToExecuteOnDocumentCreated(old);
             // Documents already loaded get the level now.
             await core.ExecuteScriptAsync($"window.__edgeosVolume && window.__edgeosVolume({v})");
