@@ -270,7 +270,7 @@ internal sealed class ProfileAutomation
             int d = overnight && nowMin < from ? (day + 6) % 7 : day;
             // An absent or empty days list means every day.
             if (days != null && days.Count > 0 &&
-                !days.Any(x => (int?)(double?)x?.GetValue<double>() == d)) continue;
+                !days.Any(x => (int?)x?.GetValue<double>() == d)) continue;
             if (overnight ? (nowMin >= from || nowMin < to) : (nowMin >= from && nowMin < to)) return true;
         }
         return false;

@@ -161,8 +161,8 @@ internal sealed class TwitchService
             {
                 // Entries are deep-cloned because JsonNode instances can have only one parent and
                 // the lists keep being changed under the lock.
-                o["events"] = new JsonArray(_events.Select(e => (JsonNode)e.DeepClone()).ToArray());
-                o["chat"] = new JsonArray(_chat.Select(e => (JsonNode)e.DeepClone()).ToArray());
+                o["events"] = new JsonArray(_events.Select(e => e.DeepClone()).ToArray());
+                o["chat"] = new JsonArray(_chat.Select(e => e.DeepClone()).ToArray());
                 o["badges"] = _badges.DeepClone();
             }
             return o;

@@ -225,7 +225,7 @@ internal sealed class VirtualDeck
 
         if (mirror)
         {
-            await SendClient(Client(11, c => c.VInt(1, 2).Str(2, mirrorId).Msg(3, (Action<Pb>)Kcfg)));
+            await SendClient(Client(11, c => c.VInt(1, 2).Str(2, mirrorId).Msg(3, Kcfg)));
         }
         else
         {
@@ -234,9 +234,9 @@ internal sealed class VirtualDeck
             var mine = devices.FirstOrDefault(d => d.Id == lastId && lastId.Length > 0)
                        .Id is { Length: > 0 } byId ? byId : devices.FirstOrDefault(d => d.Name == name).Id ?? "";
             if (mine is { Length: > 0 })
-                await SendClient(Client(11, c => c.VInt(1, 2).Str(2, mine).Msg(3, (Action<Pb>)Kcfg)));
+                await SendClient(Client(11, c => c.VInt(1, 2).Str(2, mine).Msg(3, Kcfg)));
             else
-                await SendClient(Client(10, c => c.VInt(1, 2).Str(2, name).Msg(3, (Action<Pb>)Kcfg)));
+                await SendClient(Client(10, c => c.VInt(1, 2).Str(2, name).Msg(3, Kcfg)));
         }
 
         while (!ct.IsCancellationRequested)
