@@ -150,8 +150,7 @@ internal sealed class EdgeOSContext : ApplicationContext
         // A closed window is disposed, so it is created again on the next show.
         if (_window == null || _window.IsDisposed)
         {
-            var base1 = "http://127.0.0.1:57140";
-            _window = new MainWindow(base1 + "/app/?surface=app");
+            _window = new MainWindow($"http://127.0.0.1:{Engine.Port}/app/?surface=app");
             var w = _window;
             // Tell the engine whether the window is on screen; rest it while hidden when allowed.
             EventHandler state = (_, _) =>

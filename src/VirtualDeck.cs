@@ -186,7 +186,7 @@ internal sealed class VirtualDeck
         var myPublic = NaclBox.PublicKey(secret);
         // The hello goes through SendRaw, unsealed. SendClient would drop it because _key is still
         // null here.
-        await SendRaw(ws, Client(1, h => h.Bytes(1, myPublic).Msg(2, ci => ci.Str(1, "XENEON EDGE").Str(2, "EdgeOS/" + EdgeOS.App.Engine.Version + " (Windows)").VInt(3, 3).Str(5, "Windows"))), ct);
+        await SendRaw(ws, Client(1, h => h.Bytes(1, myPublic).Msg(2, ci => ci.Str(1, "XENEON EDGE").Str(2, "EdgeOS/" + Engine.Version + " (Windows)").VInt(3, ProtocolVersion).Str(5, "Windows"))), ct);
         var serverHello = Pb.Read(await Receive(ws, ct) ?? throw new Exception("no server hello"));
         var h2 = Pb.Read(serverHello.Field(10) ?? throw new Exception("hello missing"));
         var serverPublic = h2.Bytes(5) ?? throw new Exception("server public key missing");
@@ -294,8 +294,8 @@ internal sealed class VirtualDeck
     private static void KeypadConfig(Pb kc, int cols, int rows)
     {
         kc.RepEnum(1, new ulong[] { 0, 1, 2, 3, 4, 5 })   // the exact controllers a real Stream Deck supports — shape is what matters
-          .Msg(2, (Pb s) => s.VInt(1, 120).VInt(2, 120))
-          .Msg(3, (Pb s) => s.VInt(1, 120).VInt(2, 120))
+          .Msg(2, (Pb s) => s.VInt(1, KeyPx).VInt(2, KeyPx))
+          .Msg(3, (Pb s) => s.VInt(1, KeyPx).VInt(2, KeyPx))
           .VInt(4, 1)
           .Msg(6, (Pb s) => s.VInt(1, (ulong)cols).VInt(2, (ulong)rows))
           .VInt(7, 1);
@@ -313,8 +313,8 @@ internal sealed class VirtualDeck
 
     private static byte[] UpdateKeypadConfig(int cols, int rows)
     {
-        return Client(30, u => u.Msg(1, (Pb s) => s.VInt(1, 120).VInt(2, 120))
-                                .Msg(2, (Pb s) => s.VInt(1, 120).VInt(2, 120))
+        return Client(30, u => u.Msg(1, (Pb s) => s.VInt(1, KeyPx).VInt(2, KeyPx))
+                                .Msg(2, (Pb s) => s.VInt(1, KeyPx).VInt(2, KeyPx))
                                 .VInt(3, 1)
                                 .Msg(4, (Pb s) => s.VInt(1, (ulong)cols).VInt(2, (ulong)rows)));
     }
@@ -366,7 +366,7 @@ internal sealed class VirtualDeck
         var dim = dimField is { } ? Pb.Read(dimField) : null;
         // Missing dimensions default to 120x120. The decompressed size is then w*h*4 bytes,
         // 120*120*4 = 57600.
-        int w = (int)(dim?.VInt(1) ?? 120), h = (int)(dim?.VInt(2) ?? 120);
+        int w = (int)(dim?.VInt(1) ?? KeyPx), h = (int)(dim?.VInt(2) ?? KeyPx);
 
         // Any other encoding is dropped without logging, and the cell keeps its previous image.
         if (encoding != 2 && encoding != 0) return;   // only the LZ4 raw-pixel encodings are decoded
