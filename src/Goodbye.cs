@@ -195,7 +195,7 @@ internal static class Goodbye
 internal sealed class GoodbyeForm : Form
 {
     private static readonly System.Drawing.Color Bg = System.Drawing.Color.FromArgb(9, 9, 11);
-    private static readonly System.Drawing.Color Panel2 = System.Drawing.Color.FromArgb(39, 39, 42);
+    private static readonly System.Drawing.Color Panel = System.Drawing.Color.FromArgb(39, 39, 42);
     private static readonly System.Drawing.Color Fg = System.Drawing.Color.FromArgb(250, 250, 250);
     private static readonly System.Drawing.Color Muted = System.Drawing.Color.FromArgb(161, 161, 170);
     private static readonly System.Drawing.Color Accent = System.Drawing.Color.FromArgb(124, 92, 255);
@@ -283,7 +283,7 @@ internal sealed class GoodbyeForm : Form
         _body.Text = "Thanks for trying EdgeOS. Your layouts, profiles, settings and Premium license are still on this PC, "
             + "so if you install EdgeOS again it picks up right where you left off.\n\nKeep them, or remove them too?";
         Style(_primary, "Keep my settings", Accent, System.Drawing.Color.White);
-        Style(_secondary, "Remove them too", Panel2, Fg);
+        Style(_secondary, "Remove them too", Panel, Fg);
         On(_primary, Close);
         On(_secondary, Confirm);
     }
@@ -294,7 +294,7 @@ internal sealed class GoodbyeForm : Form
         _body.Text = "This deletes your layouts, profiles, notes and tasks, imported widgets and skins, and frees your "
             + "Premium license from this PC. It can't be undone.";
         Style(_primary, "Delete everything", Danger, System.Drawing.Color.White);
-        Style(_secondary, "Back", Panel2, Fg);
+        Style(_secondary, "Back", Panel, Fg);
         // The task is discarded; Remove does its own error handling through RemoveData's message
         // and FreeSeat's false.
         On(_primary, () => _ = Remove());
@@ -303,7 +303,7 @@ internal sealed class GoodbyeForm : Form
 
     private async Task Remove()
     {
-        Style(_primary, "Removing…", Panel2, Fg);
+        Style(_primary, "Removing…", Panel, Fg);
         // Set after Style, since Style always re-enables the button; this blocks a second click
         // while removing.
         _primary.Enabled = false;
@@ -326,7 +326,7 @@ internal sealed class GoodbyeForm : Form
         _title.Text = title;
         _body.Text = body;
         Style(_primary, "Close", Accent, System.Drawing.Color.White);
-        Style(_secondary, "", Panel2, Fg, visible: false);
+        Style(_secondary, "", Panel, Fg, visible: false);
         // Only the primary action is replaced; the secondary button is hidden so its old action
         // can't be reached.
         _onPrimary = Close;

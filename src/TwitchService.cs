@@ -706,7 +706,7 @@ internal sealed class TwitchService
 
     /// <summary>
     /// Helix chat settings and the EventSub settings event name the duration fields differently; ev
-    /// picks the event spelling. The output keys match what the b() toggle reads.
+    /// picks the event spelling. The output keys match what the toggle() helper reads.
     /// </summary>
     static JsonObject ChatCfg(JsonObject c, bool ev) => new()
     {
@@ -1082,7 +1082,7 @@ internal sealed class TwitchService
         foreach (var b in e["badges"] as JsonArray ?? new JsonArray())
             badges.Add($"{b?["set_id"]}/{b?["id"]}");
 
-        string type2 = e["message_type"]?.GetValue<string>() ?? "text";
+        string messageType = e["message_type"]?.GetValue<string>() ?? "text";
         return new JsonObject
         {
             ["id"] = e["message_id"]?.DeepClone(),
@@ -1092,7 +1092,7 @@ internal sealed class TwitchService
             ["color"] = e["color"]?.DeepClone(),
             ["badges"] = badges,
             ["frags"] = frags,
-            ["highlight"] = type2 == "channel_points_highlighted",
+            ["highlight"] = messageType == "channel_points_highlighted",
             ["bits"] = e["cheer"]?["bits"]?.DeepClone(),
             ["reply"] = e["reply"]?["parent_user_name"]?.DeepClone(),
             ["at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
@@ -1119,7 +1119,7 @@ internal sealed class TwitchService
         int num(string k, int def) => int.TryParse(field(k), out var n) ? n : def;
 
         string op = a["op"]?.GetValue<string>() ?? "";
-        bool b(string key)
+        bool toggle(string key)
         {
             // With no explicit state, the toggle flips the last known chat setting; when settings
             // are unknown that reads false, so the first press turns the mode on.
@@ -1135,51 +1135,51 @@ internal sealed class TwitchService
         {
             case "clip":
             {
-                var (s, b2) = await Helix(HttpMethod.Post, $"clips?broadcaster_id={id}");
+                var (s, body) = await Helix(HttpMethod.Post, $"clips?broadcaster_id={id}");
                 // Any non-2xx answer returns at once with Twitch's message, without adding a feed
                 // item.
-                if (s is < 200 or >= 300) return Outcome((s, b2), "");
-                var clip = First(b2)?["id"]?.GetValue<string>() ?? "";
+                if (s is < 200 or >= 300) return Outcome((s, body), "");
+                var clip = First(body)?["id"]?.GetValue<string>() ?? "";
                 var url = "https://clips.twitch.tv/" + clip;
                 Feed(Item("clip", "", "clip made"), new JsonObject { ["url"] = url });
-                return (true, "Clip made.", new JsonObject { ["url"] = url, ["edit"] = First(b2)?["edit_url"]?.DeepClone() });
+                return (true, "Clip made.", new JsonObject { ["url"] = url, ["edit"] = First(body)?["edit_url"]?.DeepClone() });
             }
             case "marker":
             {
-                var (s, b2) = await Helix(HttpMethod.Post, "streams/markers", new JsonObject
+                var (s, body) = await Helix(HttpMethod.Post, "streams/markers", new JsonObject
                 {
                     ["user_id"] = id,
                     ["description"] = (field("text") is { Length: > 0 } m ? m[..Math.Min(140, m.Length)] : "EdgeOS"),
                 });
                 if (s is >= 200 and < 300) Feed(Item("marker", "", "stream marker added"));
-                return Outcome((s, b2), "Marker added.");
+                return Outcome((s, body), "Marker added.");
             }
             case "ad":
             {
-                var (s, b2) = await Helix(HttpMethod.Post, "channels/commercial", new JsonObject
+                var (s, body) = await Helix(HttpMethod.Post, "channels/commercial", new JsonObject
                 {
                     ["broadcaster_id"] = id, ["length"] = Math.Clamp(num("length", 60), 30, 180),
                 });
                 // The ad schedule is refreshed soon after the request, whatever its outcome.
                 _nextPoll = DateTimeOffset.UtcNow.AddSeconds(2);
-                return Outcome((s, b2), "Ad break started.");
+                return Outcome((s, body), "Ad break started.");
             }
             case "snooze":
             {
-                var (s, b2) = await Helix(HttpMethod.Post, $"channels/ads/schedule/snooze?broadcaster_id={id}");
+                var (s, body) = await Helix(HttpMethod.Post, $"channels/ads/schedule/snooze?broadcaster_id={id}");
                 _nextPoll = DateTimeOffset.UtcNow;
-                return Outcome((s, b2), "Next ad snoozed by 5 minutes.");
+                return Outcome((s, body), "Next ad snoozed by 5 minutes.");
             }
             case "emote":
-                return await PatchChat(id, new JsonObject { ["emote_mode"] = b("emote") });
+                return await PatchChat(id, new JsonObject { ["emote_mode"] = toggle("emote") });
             case "subsonly":
-                return await PatchChat(id, new JsonObject { ["subscriber_mode"] = b("subs") });
+                return await PatchChat(id, new JsonObject { ["subscriber_mode"] = toggle("subs") });
             case "unique":
-                return await PatchChat(id, new JsonObject { ["unique_chat_mode"] = b("unique") });
+                return await PatchChat(id, new JsonObject { ["unique_chat_mode"] = toggle("unique") });
             case "followers":
             {
                 // The duration is only sent when turning followers mode on.
-                bool on = b("followers");
+                bool on = toggle("followers");
                 var p = new JsonObject { ["follower_mode"] = on };
                 // Follower-mode minutes are clamped to 0–129600 (90 days); 0 lets anyone who
                 // follows chat at once.
@@ -1188,7 +1188,7 @@ internal sealed class TwitchService
             }
             case "slow":
             {
-                bool on = b("slow");
+                bool on = toggle("slow");
                 var p = new JsonObject { ["slow_mode"] = on };
                 // Slow-mode waits are clamped to 3–120 s, defaulting to 30 s.
                 if (on) p["slow_mode_wait_time"] = Math.Clamp(num("seconds", 30), 3, 120);
@@ -1200,7 +1200,7 @@ internal sealed class TwitchService
                 // Shield mode is toggled from the cached flag; a failed request leaves the cache
                 // unchanged.
                 bool on = field("state") switch { "on" => true, "off" => false, _ => !cur };
-                var (s, b2) = await Helix(HttpMethod.Put,
+                var (s, body) = await Helix(HttpMethod.Put,
                     $"moderation/shield_mode?broadcaster_id={t.UserId}&moderator_id={t.UserId}",
                     new JsonObject { ["is_active"] = on });
                 if (s is >= 200 and < 300)
@@ -1208,22 +1208,22 @@ internal sealed class TwitchService
                     lock (_gate) _shield = on;
                     Changed();
                 }
-                return Outcome((s, b2), on ? "Shield Mode is on." : "Shield Mode is off.");
+                return Outcome((s, body), on ? "Shield Mode is on." : "Shield Mode is off.");
             }
             case "clear":
             {
-                var (s, b2) = await Helix(HttpMethod.Delete,
+                var (s, body) = await Helix(HttpMethod.Delete,
                     $"moderation/chat?broadcaster_id={id}&moderator_id={id}");
-                return Outcome((s, b2), "Chat cleared.");
+                return Outcome((s, body), "Chat cleared.");
             }
             case "delete":
             {
                 // One message, not "delete the newest": a shared trigger
                 // button must not be able to erase the wrong message.
                 string mid = field("id");
-                var (s, b2) = await Helix(HttpMethod.Delete,
+                var (s, body) = await Helix(HttpMethod.Delete,
                     $"moderation/chat?broadcaster_id={id}&moderator_id={id}&message_id={Uri.EscapeDataString(mid)}");
-                return Outcome((s, b2), "Message deleted.");
+                return Outcome((s, body), "Message deleted.");
             }
             case "timeout":
             case "ban":
@@ -1241,25 +1241,25 @@ internal sealed class TwitchService
                 if (op == "timeout") data["duration"] = Math.Clamp(num("seconds", 600), 1, 1_209_600);
                 string reason = field("reason");
                 if (reason is { Length: > 0 }) data["reason"] = reason;
-                var (s, b2) = await Helix(HttpMethod.Post,
+                var (s, body) = await Helix(HttpMethod.Post,
                     $"moderation/bans?broadcaster_id={id}&moderator_id={id}",
                     new JsonObject { ["data"] = data });
-                return Outcome((s, b2), op == "ban" ? "Banned." : "Timed out.");
+                return Outcome((s, body), op == "ban" ? "Banned." : "Timed out.");
             }
             case "say":
             {
                 string say = field("text");
                 if (say.Length == 0) return (false, "Type a message first.", null);
-                var (s, b2) = await Helix(HttpMethod.Post, "chat/messages", new JsonObject
+                var (s, body) = await Helix(HttpMethod.Post, "chat/messages", new JsonObject
                 {
                     ["broadcaster_id"] = id, ["sender_id"] = id, ["message"] = say[..Math.Min(500, say.Length)],
                 });
                 // 200 does not mean sent: Twitch reports the drop in the body.
-                bool dropped = First(b2)?["is_sent"]?.GetValue<bool>() == false;
+                bool dropped = First(body)?["is_sent"]?.GetValue<bool>() == false;
                 if (dropped)
-                    return (false, First(b2)!["drop_reason"]?["message"]?.GetValue<string>()
+                    return (false, First(body)!["drop_reason"]?["message"]?.GetValue<string>()
                         ?? "Twitch did not send it.", null);
-                return Outcome((s, b2), "Sent.");
+                return Outcome((s, body), "Sent.");
             }
             case "announce":
             {
@@ -1271,18 +1271,18 @@ internal sealed class TwitchService
                 string[] ok = { "blue", "green", "orange", "purple", "primary" };
                 // Color comparison is case-sensitive; "Blue" falls back to primary.
                 string c = color is { Length: > 0 } && ok.Contains(color) ? color : "primary";
-                var (s, b2) = await Helix(HttpMethod.Post,
+                var (s, body) = await Helix(HttpMethod.Post,
                     $"chat/announcements?broadcaster_id={id}&moderator_id={id}",
                     new JsonObject { ["message"] = say[..Math.Min(500, say.Length)], ["color"] = c });
-                return Outcome((s, b2), "Announced.");
+                return Outcome((s, body), "Announced.");
             }
             case "shoutout":
             {
                 string? to = await LoginToId(field("login"));
                 if (to is null) return (false, field("login").Length == 0 ? "Choose who to shout out." : "That channel was not found.", null);
-                var (s, b2) = await Helix(HttpMethod.Post,
+                var (s, body) = await Helix(HttpMethod.Post,
                     $"chat/shoutouts?from_broadcaster_id={id}&to_broadcaster_id={to}&moderator_id={id}");
-                return Outcome((s, b2), "Shoutout sent.");
+                return Outcome((s, body), "Shoutout sent.");
             }
             case "raid":
             {
@@ -1335,7 +1335,7 @@ internal sealed class TwitchService
                     if (gid.Length == 0) return (false, "That category was not found.", null);
                     patch["game_id"] = gid;
                 }
-                var (s, b2) = await Helix(new HttpMethod("PATCH"),
+                var (s, body) = await Helix(new HttpMethod("PATCH"),
                     $"channels?broadcaster_id={id}", patch);
                 if (s is >= 200 and < 300)
                 {
@@ -1343,7 +1343,7 @@ internal sealed class TwitchService
                     // second, so the change shows up without waiting 150 s.
                     _pollN = 0; _nextPoll = DateTimeOffset.UtcNow.AddSeconds(1);
                 }
-                return Outcome((s, b2), op == "title" ? "Title changed." : "Category changed.");
+                return Outcome((s, body), op == "title" ? "Title changed." : "Category changed.");
             }
             default:
                 return (false, "Pick what this Twitch button does.", null);

@@ -775,14 +775,14 @@ sealed class WeatherService
                         // the Unix epoch, which makes the entry due at once and not wanted.
                         if (n is not JsonObject p || Dbl(p["lat"]) is not double la || Dbl(p["lon"]) is not double lo) continue;
                         var e = new Entry { Lat = la, Lon = lo,
-                            LastModified = Lng(p["lm"]) is { } lm ? DateTimeOffset.FromUnixTimeSeconds(lm) : null,
-                            Next = DateTimeOffset.FromUnixTimeSeconds(Lng(p["next"]) ?? 0),
-                            FetchedAt = DateTimeOffset.FromUnixTimeSeconds(Lng(p["at"]) ?? 0),
-                            Updated = DateTimeOffset.FromUnixTimeSeconds(Lng(p["up"]) ?? 0),
-                            Wanted = DateTimeOffset.FromUnixTimeSeconds(Lng(p["wanted"]) ?? 0) };
+                            LastModified = Long(p["lm"]) is { } lm ? DateTimeOffset.FromUnixTimeSeconds(lm) : null,
+                            Next = DateTimeOffset.FromUnixTimeSeconds(Long(p["next"]) ?? 0),
+                            FetchedAt = DateTimeOffset.FromUnixTimeSeconds(Long(p["at"]) ?? 0),
+                            Updated = DateTimeOffset.FromUnixTimeSeconds(Long(p["up"]) ?? 0),
+                            Wanted = DateTimeOffset.FromUnixTimeSeconds(Long(p["wanted"]) ?? 0) };
                         if (p["steps"] is JsonArray sa)
                             foreach (var x in sa.OfType<JsonArray>().Where(x => x.Count >= 10))
-                                e.Steps.Add(new Step { T = Lng(x[0]) ?? 0, Temp = Dbl(x[1]) ?? 0, Wind = Dbl(x[2]) ?? 0,
+                                e.Steps.Add(new Step { T = Long(x[0]) ?? 0, Temp = Dbl(x[1]) ?? 0, Wind = Dbl(x[2]) ?? 0,
                                     Dir = Dbl(x[3]) ?? 0, Hum = Dbl(x[4]) ?? 0, Pr1 = Dbl(x[5]), Pr6 = Dbl(x[6]),
                                     S1 = x[7]?.ToString(), S6 = x[8]?.ToString(), S12 = x[9]?.ToString() });
                         _entries[k] = e;
@@ -790,8 +790,8 @@ sealed class WeatherService
                 if (o["places"] is JsonObject pl)
                     foreach (var (k, n) in pl)
                         if (n is JsonArray a && a.Count >= 2) _places[k] = (a[0]?.ToString() ?? "", a[1]?.ToString() ?? "");
-                if (o["auto"] is JsonObject au && Dbl(au["lat"]) is double la2 && Dbl(au["lon"]) is double lo2)
-                { _autoLat = la2; _autoLon = lo2; _autoKey = Key(la2, lo2); Ensure(_autoKey, la2, lo2); }
+                if (o["auto"] is JsonObject au && Dbl(au["lat"]) is double lat && Dbl(au["lon"]) is double lon)
+                { _autoLat = lat; _autoLon = lon; _autoKey = Key(lat, lon); Ensure(_autoKey, lat, lon); }
             }
         }
         catch (Exception e) { Log.Write("weather cache: " + e.Message); }
@@ -812,7 +812,7 @@ sealed class WeatherService
         return double.TryParse(n.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
     }
 
-    static long? Lng(JsonNode n) { var d = Dbl(n); return d is null ? null : (long)d.Value; }
+    static long? Long(JsonNode n) { var d = Dbl(n); return d is null ? null : (long)d.Value; }
 
     static bool TryCoord(JsonNode n, double max, out double v)
     {
