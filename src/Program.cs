@@ -33,7 +33,7 @@ internal static class Program
 
         // The goodbye process exits here, before logging and the single-instance check, so it can
         // run beside the uninstaller.
-        if (args.Contains("--goodbye")) { Goodbye.Run(); return; }
+        if (args.Contains(Goodbye.Arg)) { Goodbye.Run(); return; }
 
         Log.Init();
 
@@ -119,10 +119,10 @@ internal sealed class EdgeOSContext : ApplicationContext
             _tray.Notify("EdgeOS update ready", $"EdgeOS {latest} is downloaded. Restart it from Settings, or it installs the next time EdgeOS starts.");
         }, null);
 
-        // The wait is infinite (-1) and is not once-only, so every signal from another instance
+        // The wait is infinite and is not once-only, so every signal from another instance
         // reopens the window.
         ThreadPool.RegisterWaitForSingleObject(openEvent, (_, _) =>
-            ui.Post(_ => ShowWindow(), null), null, -1, false);
+            ui.Post(_ => ShowWindow(), null), null, Timeout.Infinite, false);
 
         if (startHidden)
         {
