@@ -188,9 +188,9 @@ internal sealed class VirtualDeck
         // null here.
         await SendRaw(ws, Client(1, h => h.Bytes(1, myPublic).Msg(2, ci => ci.Str(1, "XENEON EDGE").Str(2, "EdgeOS/" + Engine.Version + " (Windows)").VInt(3, ProtocolVersion).Str(5, "Windows"))), ct);
         var serverHello = Pb.Read(await Receive(ws, ct) ?? throw new Exception("no server hello"));
-        var h2 = Pb.Read(serverHello.Field(10) ?? throw new Exception("hello missing"));
-        var serverPublic = h2.Bytes(5) ?? throw new Exception("server public key missing");
-        bool pairMode = h2.VInt(6) != 0;
+        var hello = Pb.Read(serverHello.Field(10) ?? throw new Exception("hello missing"));
+        var serverPublic = hello.Bytes(5) ?? throw new Exception("server public key missing");
+        bool pairMode = hello.VInt(6) != 0;
         // This shared key seals and opens every frame from here on. Frames that fail to open are
         // skipped rather than ending the session.
         _key = NaclBox.Beforenm(serverPublic, secret);

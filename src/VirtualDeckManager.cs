@@ -100,10 +100,8 @@ internal sealed class VirtualDeckManager
         // so handlers are attached once.
         if (created)
         {
-            // The target is copied into a local so each handler reports the deck it belongs to.
-            var t = target;
-            d.Changed += () => DeckChanged?.Invoke(t);
-            d.IconReady += (i, uri) => IconReady?.Invoke(t, i, uri);
+            d.Changed += () => DeckChanged?.Invoke(target);
+            d.IconReady += (i, uri) => IconReady?.Invoke(target, i, uri);
             d.DevicesChanged += () => DevicesChanged?.Invoke();
             d.SetTarget(hasId, hasId ? device! : name);
             // A new deck takes its grid unconditionally, and the creating tile becomes the owner.
